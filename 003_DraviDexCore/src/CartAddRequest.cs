@@ -1,7 +1,7 @@
 /*
  * Carries one item that a caller asks PosCart to add, validated on creation: a goods id is
- * required, the quantity must be above zero, and a combo item may not be a box sale. A whitespace
- * combo id becomes null, and a null name or image becomes empty.
+ * required, the quantity must be above zero, a box sale needs a box size above 1, and a combo item
+ * may not be a box sale. A whitespace combo id becomes null, and a null name or image becomes empty.
  */
 using System;
 
@@ -27,6 +27,11 @@ namespace DraviDex.Core
             if (quantity <= 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(quantity));
+            }
+
+            if (isBoxSale && boxQty <= 1)
+            {
+                throw new ArgumentOutOfRangeException(nameof(boxQty));
             }
 
             GoodsId = goodsId;

@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the xunit tests under Mono (xvfb for the raster receipts).
+# Ends with the plain line "N passed, N failed" and a non-zero exit when a test fails.
+set -uo pipefail
+cd "$(dirname "$0")"
+dotnet build DraviDex.sln -nologo -v q -clp:ErrorsOnly || exit 1
+pkgs=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: *//')
+runner="$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=tests/DraviDex.Tests/bin/Debug/net48
+mkdir -p .test-out
+# Mono's SerialPort sets DTR/RTS, which a pty refuses: the shim answers those ioctls (stubs/native).
+gcc -shared -fPIC -O2 -o .test-out/libdravidex_ptyshim.so stubs/native/ptyshim.c -ldl 2>/dev/null && export DRAVIDEX_PTY_SHIM="$PWD/.test-out/libdravidex_ptyshim.so"
+export MONO_IOMAP=all
+(cd "$out" && xvfb-run -a mono "$runner" DraviDex.Tests.dll -noshadow -parallel none "$@") 2>&1 | tee .test-out/xunit.log
+rc=${PIPESTATUS[0]}
+line=$(grep -E 'Total: [0-9]+' .test-out/xunit.log | tail -n 1)
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line"); skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$line")
+[ -n "$line" ] || { total=0; failed=0; errors=1; skipped=0; }
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+[ "$rc" -eq 0 ] && [ "$((failed + errors))" -eq 0 ] && [ "$total" -gt 0 ]
