@@ -24,9 +24,9 @@ namespace DraviDex.Hardware.Scales
             _tracker=new StableScaleTracker(requiredSamples);
         }
 
-        public Task ConnectAsync(CancellationToken cancellationToken) => _transport.OpenAsync(cancellationToken);
+        public Task ConnectAsync(CancellationToken cancellationToken=default) => _transport.OpenAsync(cancellationToken);
 
-        public async Task<ScaleStability> ReadStableAsync(int maximumFrames,CancellationToken cancellationToken)
+        public async Task<ScaleStability> ReadStableAsync(int maximumFrames=30,CancellationToken cancellationToken=default)
         {
             if(maximumFrames<=0)throw new ArgumentOutOfRangeException(nameof(maximumFrames));
             // Every line read counts as a frame, including lines the parser rejects, so with
@@ -56,9 +56,9 @@ namespace DraviDex.Hardware.Scales
         /// </summary>
         public void ResetStability()=>_tracker.Reset();
 
-        public Task TareAsync(CancellationToken cancellationToken)=>_transport.WriteAsync("T\r\n",cancellationToken);
+        public Task TareAsync(CancellationToken cancellationToken=default)=>_transport.WriteAsync("T\r\n",cancellationToken);
 
-        public Task ZeroAsync(CancellationToken cancellationToken)=>_transport.WriteAsync("Z\r\n",cancellationToken);
+        public Task ZeroAsync(CancellationToken cancellationToken=default)=>_transport.WriteAsync("Z\r\n",cancellationToken);
 
         public void Dispose()=>_transport.Dispose();
     }

@@ -31,7 +31,7 @@ namespace DraviDex.Hardware.Scales
             @"^W\s*([+\-]?\d+\.?\d*)\s*(kg|g)?",
             RegexOptions.IgnoreCase|RegexOptions.Compiled);
         private static readonly Regex Toledo=new Regex(
-            @"^([+\-]?\d{1,2}\.?\d{0,5})\s*(kg|g)?",
+            @"^([+\-]?\d+\.?\d*)\s*(kg|g)?",
             RegexOptions.IgnoreCase|RegexOptions.Compiled);
         private static readonly Regex DecimalNumber=new Regex(
             @"([+\-]?\d+\.\d+)\s*(kg|g)?",
@@ -115,8 +115,8 @@ namespace DraviDex.Hardware.Scales
             }
             if(!match.Success)
             {
-                match=Regex.Match(line,@"^(?:\+|-)?\d{1,4}\.?\d{1,4}\s*(kg|g)?",RegexOptions.IgnoreCase);
-                if(match.Success) return FromMatch(match,0,1);
+                match=Regex.Match(line,@"^((?:\+|-)?\d{1,4}\.?\d{1,4})\s*(kg|g)?",RegexOptions.IgnoreCase);
+                if(match.Success) return FromMatch(match,1,2);
             }
             if(!match.Success)return null;
             return FromMatch(match,1,2);

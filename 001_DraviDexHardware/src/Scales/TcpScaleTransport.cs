@@ -20,6 +20,9 @@ namespace DraviDex.Hardware.Scales
         private TcpClient _client;
         private StreamReader _reader;
         private Stream _stream;
+        // A line read still running after a timeout; the next read waits for it instead of
+        // starting a second read on the reader, which would throw.
+        private Task<string> _pendingRead;
 
         public TcpScaleTransport(ScaleConnectionOptions options)
         {
@@ -57,7 +60,8 @@ namespace DraviDex.Hardware.Scales
         public async Task<string> ReadLineAsync(CancellationToken cancellationToken)
         {
             if(_reader==null)throw new InvalidOperationException("电子秤网络尚未连接。");
-            var read=_reader.ReadLineAsync();
+            var read=_pendingRead??_reader.ReadLineAsync();
+            _pendingRead=read;
             var timeout=Task.Delay(_options.ReadTimeoutMilliseconds,cancellationToken);
             var done=await Task.WhenAny(read,timeout).ConfigureAwait(false);
             if(done!=read)
@@ -65,6 +69,7 @@ namespace DraviDex.Hardware.Scales
                 cancellationToken.ThrowIfCancellationRequested();
                 throw new TimeoutException("读取电子秤超时。");
             }
+            _pendingRead=null;
             // StreamReader returns null at the end of the stream; the parser treats null as an
             // empty line and reports no reading.
             return await read.ConfigureAwait(false);
@@ -82,6 +87,7 @@ namespace DraviDex.Hardware.Scales
         public void Dispose()
         {
             if(_reader!=null){_reader.Dispose();_reader=null;}
+            _pendingRead=null;
             if(_client!=null)
             {
                 _client.Close();
