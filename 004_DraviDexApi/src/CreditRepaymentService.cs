@@ -33,7 +33,7 @@ namespace DraviDex.Api
             _client = client ?? throw new ArgumentNullException(nameof(client));
         }
 
-        public async Task<CreditRepaymentResult> RepayAsync(string customerId, decimal amount, string paymentMethod, string collectedBy, string remark, string orderId, CancellationToken cancellationToken)
+        public async Task<CreditRepaymentResult> RepayAsync(string customerId, decimal amount, string paymentMethod, string collectedBy, string remark, string orderId, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(customerId)) throw new ArgumentException("客户 ID 不能为空。", nameof(customerId));
             // Zero and negative amounts are rejected before any request is sent.

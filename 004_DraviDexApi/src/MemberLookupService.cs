@@ -107,7 +107,7 @@ namespace DraviDex.Api
         /// 即时到账礼金可能在同一响应中抵消欠费余额，因此调用方必须以此处的积分/余额为权威值，
         /// 不能在 POST 成功后自行把欠费余额再累加一次。
         /// </summary>
-        public async Task<MemberCustomer> CreateAsync(string name, string phone, CancellationToken cancellationToken)
+        public async Task<MemberCustomer> CreateAsync(string name, string phone, CancellationToken cancellationToken = default)
         {
             var normalizedName = (name ?? string.Empty).Trim();
             var normalizedPhone = (phone ?? string.Empty).Trim();

@@ -51,7 +51,7 @@ namespace DraviDex.Api
         {
             _client = client ?? throw new ArgumentNullException(nameof(client));
         }
-        public async Task<IReadOnlyList<PointsMallGoods>> GetGoodsAsync(CancellationToken cancellationToken)
+        public async Task<IReadOnlyList<PointsMallGoods>> GetGoodsAsync(CancellationToken cancellationToken = default)
         {
             var response = await _client.GetAsync("points-mall/pos/goods/", cancellationToken).ConfigureAwait(false);
             var goods = new List<PointsMallGoods>();
@@ -70,7 +70,7 @@ namespace DraviDex.Api
             return goods;
         }
         /// <summary>会员 ID 是字符串 key；禁止转整数，保持长 ID 的原始格式。</summary>
-        public async Task<PointsMemberBalance> GetMemberAsync(string memberId, CancellationToken cancellationToken)
+        public async Task<PointsMemberBalance> GetMemberAsync(string memberId, CancellationToken cancellationToken = default)
         {
             // Uri.EscapeDataString throws ArgumentNullException for a null member id before any
             // request is sent.
@@ -84,7 +84,7 @@ namespace DraviDex.Api
         }
         /// <summary>返回线上 balance；调用方不得本地推算，保持对账源一致。</summary>
         public async Task<int> RedeemAsync(string memberId, string goodsId, int quantity, string employeeId,
-            string employeeName, CancellationToken cancellationToken)
+            string employeeName, CancellationToken cancellationToken = default)
         {
             // quantity and the employee fields are sent as given, with no local check.
             var response = await _client.PostAsync("points-mall/pos/redeem/", new {
@@ -98,7 +98,7 @@ namespace DraviDex.Api
         }
         /// <summary>负分调减只向服务端传负值；正分增发不得被本地限制阻断。</summary>
         public async Task<int> GrantPointsAsync(string memberId, int points, string remark,
-            string employeeId, string employeeName, CancellationToken cancellationToken)
+            string employeeId, string employeeName, CancellationToken cancellationToken = default)
         {
             // points may be negative for a deduction and is sent unchanged.
             var response = await _client.PostAsync("points-mall/pos/grant/", new {

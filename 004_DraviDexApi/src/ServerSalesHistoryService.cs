@@ -35,7 +35,7 @@ namespace DraviDex.Api
         public async Task<IReadOnlyList<ServerSalesOrderSummary>> ListAsync(
             DateTime startDate,
             DateTime endDate,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
         {
             // Only the date parts are compared, so both ends may fall on the same day whatever
             // their times are. The time part is also dropped when the dates are formatted.
@@ -70,7 +70,7 @@ namespace DraviDex.Api
             return byId.Values.OrderByDescending(item => item.CreatedAt).ToList();
         }
 
-        public async Task<JObject> GetAsync(string id, CancellationToken cancellationToken)
+        public async Task<JObject> GetAsync(string id, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(id)) throw new ArgumentException("Order id is required.", nameof(id));
             var response = await _client.GetAsync($"sales-orders/{Uri.EscapeDataString(id)}/", cancellationToken).ConfigureAwait(false);

@@ -90,7 +90,7 @@ namespace DraviDex.Api
         /// On failure Status is left unchanged, so the last known state stays in effect, and false
         /// is returned. Cancellation is caught here too.
         /// </summary>
-        public async Task<bool> RefreshAsync(CancellationToken cancellationToken)
+        public async Task<bool> RefreshAsync(CancellationToken cancellationToken = default)
         {
             try
             {
