@@ -830,7 +830,7 @@ namespace DraviDex.Desktop
                 BoxPrice = goods.BoxPrice,
                 IsBoxable = goods.IsBoxable,
                 BoxQty = goods.BoxQty
-            }, (GoodsPriceTier)PriceTierIndex, isBoxSale: false);
+            }, (GoodsPriceTier)PriceTierIndex, boxMode: false);
             AddLine(goods.GoodsId, goods.Name, weight, quote.UnitPrice.Amount, false, 1, imageUrl: goods.ImageUrl);
             StatusText = goods.Name + " " + weight.ToString("0.###") + " " + goods.Unit + " 已加入购物车";
             return true;
@@ -848,7 +848,7 @@ namespace DraviDex.Desktop
             // A second scan that arrives while the first is still awaited is ignored, not queued.
             if (IsBusy) return;
             var scan = BarcodeClassifier.Classify(ScanText);
-            if (scan.Kind == ScanKind.None)
+            if (scan.Kind == ScanKind.Invalid)
             {
                 StatusText = "请输入或扫描有效条码。";
                 return;
@@ -857,7 +857,7 @@ namespace DraviDex.Desktop
             IsBusy = true;
             try
             {
-                if (scan.Kind == ScanKind.Scale)
+                if (scan.Kind == ScanKind.ScaleWeight)
                 {
                     var scale = await _scaleResolver(scan.Value).ConfigureAwait(true);
                     if (scale == null || !scale.Found)

@@ -20,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using DraviDex.Api;
-using DraviDex.Core.Localization;
 using DraviDex.Data;
 using DraviDex.Hardware.Printing;
 using DraviDex.Hardware.Scales;
@@ -1233,8 +1232,8 @@ private void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
 
         private void SetSecondaryHeader(string title, string subtitle)
         {
-            SecondaryTitle.Text = DraviDex.Core.Localization.UiLocalizationService.TranslateCurrent(title);
-            SecondarySubtitle.Text = DraviDex.Core.Localization.UiLocalizationService.TranslateCurrent(subtitle);
+            SecondaryTitle.Text = UiLocalizationService.TranslateCurrent(title);
+            SecondarySubtitle.Text = UiLocalizationService.TranslateCurrent(subtitle);
         }
 
         private void OnBackToPos(object sender, RoutedEventArgs e)

@@ -458,7 +458,7 @@ public partial class CustomerDisplaySettingsWindow : Window
 
     /// <summary>
     /// Returns empty when valid, otherwise the message to show. Rules apply only when the serial
-    /// display is enabled: the port must be non-blank, and the Custom protocol needs a non-blank
+    /// display is enabled: the port must be non-blank, and the Template protocol needs a non-blank
     /// template.
     /// </summary>
     private string ValidatePreferences()
@@ -470,7 +470,7 @@ public partial class CustomerDisplaySettingsWindow : Window
         }
         if (AmountDisplayEnabledCheckBox.IsChecked == true
             && AmountDisplayProtocolComboBox.SelectedItem is ComboBoxItem
-            && string.Equals(SelectedProtocol().ToString(), AmountDisplayProtocol.Custom.ToString(), StringComparison.Ordinal)
+            && string.Equals(SelectedProtocol().ToString(), AmountDisplayProtocol.Template.ToString(), StringComparison.Ordinal)
             && string.IsNullOrWhiteSpace(AmountDisplayTemplateTextBox.Text))
         {
             return "自定义金额格式不能为空。";
@@ -564,14 +564,14 @@ public partial class CustomerDisplaySettingsWindow : Window
     }
 
     /// <summary>
-    /// The Tag must parse as an AmountDisplayProtocol; otherwise PosBeep is used.
+    /// The Tag must parse as an AmountDisplayProtocol; otherwise EscPos is used.
     /// </summary>
     private AmountDisplayProtocol SelectedProtocol()
     {
         return AmountDisplayProtocolComboBox.SelectedItem is ComboBoxItem { Tag: string value }
             && Enum.TryParse<AmountDisplayProtocol>(value, out var protocol)
                 ? protocol
-                : AmountDisplayProtocol.PosBeep;
+                : AmountDisplayProtocol.EscPos;
     }
 
     /// <summary>
@@ -615,10 +615,10 @@ public partial class CustomerDisplaySettingsWindow : Window
         {
             return;
         }
-        // The template can be edited only for the Custom protocol; otherwise it is dimmed to 0.55
+        // The template can be edited only for the Template protocol; otherwise it is dimmed to 0.55
         // opacity but its text is kept.
         var customSelected = AmountDisplayProtocolComboBox.SelectedItem is ComboBoxItem
-            && string.Equals(SelectedProtocol().ToString(), AmountDisplayProtocol.Custom.ToString(), StringComparison.Ordinal);
+            && string.Equals(SelectedProtocol().ToString(), AmountDisplayProtocol.Template.ToString(), StringComparison.Ordinal);
         AmountDisplayTemplateTextBox.IsEnabled = customSelected;
         AmountDisplayTemplateTextBox.Opacity = customSelected ? 1.0 : 0.55;
     }

@@ -265,10 +265,10 @@ namespace DraviDex.Desktop
                 ScalePreferences preferences = BuildPreferences();
                 ScaleConnectionOptions options = BuildOptions(preferences);
                 using IScaleTransport transport = _transportFactory(options);
-                using var client = new ScaleClient(transport, options.Protocol, stableSampleCount: 3);
+                using var client = new ScaleClient(transport, options.Protocol, requiredSamples: 3);
                 await client.ConnectAsync(CancellationToken.None).ConfigureAwait(true);
                 ScaleStability result = await client.ReadStableAsync(
-                        maximumSamples: 30,
+                        maximumFrames: 30,
                         cancellationToken: CancellationToken.None)
                     .ConfigureAwait(true);
                 StatusText = $"连接成功，稳定重量：{result.WeightKg:0.000} kg";
@@ -303,7 +303,7 @@ namespace DraviDex.Desktop
                 _previewCancellation = new CancellationTokenSource();
                 _previewTransport = _transportFactory(options);
                 _previewClient = new ScaleClient(_previewTransport, options.Protocol,
-                    stableSampleCount: 3);
+                    requiredSamples: 3);
                 await _previewClient.ConnectAsync(_previewCancellation.Token)
                     .ConfigureAwait(true);
                 IsLivePreviewing = true;
@@ -379,7 +379,7 @@ namespace DraviDex.Desktop
         }
 
         /// <summary>
-        /// A null sample leaves the display unchanged. The "/3" matches stableSampleCount 3 from
+        /// A null sample leaves the display unchanged. The "/3" matches requiredSamples 3 from
         /// StartPreviewAsync, so a SampleCount of 2 shows as 2 of 3. Cancellation ends quietly,
         /// other exceptions are reported, and the finally block always disposes and resets the
         /// preview state.

@@ -20,7 +20,9 @@ namespace DraviDex.Desktop
             IReadOnlyDictionary<string, decimal> quantities,
             string shopName,
             string reason,
-            string? signaturePath)
+            string? signaturePath,
+            string? companyPhone = null,
+            string? companyAddress = null)
         {
             // Either source may be null, in which case fields print blank or 0. The timestamp is
             // local print time. Only the signature file name, without folder or extension, is
@@ -28,6 +30,8 @@ namespace DraviDex.Desktop
             var print = new ReturnReceiptPrintData
             {
                 CompanyName = shopName ?? string.Empty,
+                CompanyPhone = companyPhone ?? string.Empty,
+                CompanyAddress = companyAddress ?? string.Empty,
                 ReturnNumber = TokenText(result?.Raw, "return_id"),
                 OrderNumber = TokenText(detail, "order_number"),
                 DateTimeText = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),

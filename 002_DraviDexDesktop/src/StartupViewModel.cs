@@ -11,7 +11,7 @@ using DraviDex.Core.Platform;
 
 namespace DraviDex.Desktop
 {
-    public sealed class StartupViewModel
+    public sealed class StartupViewModel : ObservableObject
     {
         private readonly Func<PlatformDiagnosticResult> _diagnosticsFactory;
 
@@ -67,6 +67,8 @@ namespace DraviDex.Desktop
                 StatusText = "运行环境检查失败";
                 IssuesText = exception.Message;
             }
+            // An empty name tells the bindings that every output changed.
+            OnPropertyChanged(string.Empty);
         }
     }
 }

@@ -132,7 +132,7 @@ namespace DraviDex.Desktop
             // the stub ignores it.
             viewModel.SearchAsync().GetAwaiter().GetResult();
 
-            return new MemberPickerWindow(viewModel, onOpenProduct: null)
+            return new MemberPickerWindow(viewModel, createMember: null)
             {
                 Width = 430,
                 Height = 700
@@ -362,7 +362,7 @@ namespace DraviDex.Desktop
                 categoryName,
                 topCategoryId,
                 topCategoryName,
-                syncedAt: 0);
+                topCategorySortOrder: 0);
         }
 
         /// <summary>

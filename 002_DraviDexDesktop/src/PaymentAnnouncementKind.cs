@@ -1,0 +1,13 @@
+/*
+ * Which payment PaymentAnnouncementService speaks about.
+ */
+namespace DraviDex.Desktop
+{
+    public enum PaymentAnnouncementKind
+    {
+        Cash,
+        WeChat,
+        Combined,
+        CreditRepayment
+    }
+}
