@@ -1,14 +1,97 @@
 /*
  * The program's entry point. OnStartup takes the single-instance guard, restores the UI language,
- * and hands the rest of the start to DesktopComposition, which builds the services and view models
- * from the settings; App only opens and closes the windows.
+ * shows the environment check (MainWindow) when the machine is not ready, prepares the data
+ * folder and database through DesktopComposition, and opens the login. A successful login opens
+ * the cashier window for that session; logging out after the shift handover closes it and returns
+ * to the login. App only opens and closes windows: DesktopComposition does the wiring.
  */
+using System;
 using System.Windows;
 
 namespace DraviDex.Desktop
 {
     public partial class App : Application
     {
+        private SingleInstanceGuard _guard;
+        private DesktopComposition _composition;
+        private CashierSession _session;
+        private LoginWindow _loginWindow;
+
         public UiLocalizationService Localization { get; private set; }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            if (!SingleInstanceGuard.TryAcquire(SingleInstanceGuard.DefaultName, out _guard))
+            {
+                MessageBox.Show("DRAVIDEX 已在运行。", "DRAVIDEX", MessageBoxButton.OK, MessageBoxImage.Information);
+                Shutdown();
+                return;
+            }
+            try
+            {
+                _composition = DesktopComposition.FromSettings();
+                Localization = new UiLocalizationService(_composition.LanguageStore);
+                // TLS 1.2 is switched on before the check, which asks for it.
+                DraviDex.Core.Platform.Tls12Enabler.Enable();
+                var environment = new StartupViewModel();
+                environment.Refresh();
+                if (!environment.IsReady)
+                {
+                    new MainWindow { DataContext = environment }.ShowDialog();
+                    if (!environment.IsReady)
+                    {
+                        Shutdown();
+                        return;
+                    }
+                }
+                _composition.Initialize();
+                ShowLogin();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("启动失败：" + ex.Message, "DRAVIDEX", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown(1);
+            }
+        }
+
+        private void ShowLogin()
+        {
+            var update = _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown()));
+            _loginWindow = new LoginWindow(_composition.CreateLoginViewModel(update, OnLoggedIn));
+            _loginWindow.Closed += (_, _) => { if (_session == null) Shutdown(); };
+            _loginWindow.Show();
+        }
+
+        private void OnLoggedIn(DraviDex.Api.LoginSession login)
+        {
+            CashierWindow cashier = null;
+            _session = _composition.StartSession(login, () =>
+            {
+                cashier.Close();
+                _session.Dispose();
+                _session = null;
+                ShowLogin();
+            });
+            var s = _session;
+            cashier = new CashierWindow(
+                s.ViewModel, s.PrinterStore, s.SalesRepository, login.MerchantId, s.SearchCustomers, s.ReturnOrder, s.ScaleStore,
+                s.ServerSalesHistory, s.FindLocalSaleOrder, s.ReturnServerOrder, s.LoadShift, s.CloseShift, s.Logout, login.EmployeeName,
+                s.CreditRepayment, s.OutboxStore, s.DrainOutbox, login.IsBoss, s.ShiftAuditStore, s.ReturnReceiptRepository,
+                s.CustomerDisplayPreferences, s.QuickSaleReports, s.MemberLookup, s.PromoSlideLibrary, s.PromoUploads,
+                _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown())), s.UiPreferencesStore, s.PointsMall,
+                s.LoadShiftHistory, s.TestMode, new PaymentAnnouncementService());
+            MainWindow = cashier;
+            cashier.Show();
+            _loginWindow.Close();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _session?.Dispose();
+            _composition?.Dispose();
+            _guard?.Dispose();
+            base.OnExit(e);
+        }
     }
 }

@@ -75,6 +75,15 @@ namespace DraviDex.StandInServer
             lock (_gate) _published[path.TrimStart('/')] = Tuple.Create(contentType, content);
         }
 
+        /// <summary>Stops answering, as a server that went down, keeping its data; Resume answers again.</summary>
+        public void Pause() => _listener.Stop();
+
+        public void Resume()
+        {
+            _listener.Start();
+            new Thread(Loop) { IsBackground = true }.Start();
+        }
+
         public void Dispose()
         {
             try { _listener.Stop(); _listener.Close(); } catch (ObjectDisposedException) { }
@@ -276,11 +285,11 @@ namespace DraviDex.StandInServer
             decimal credit = payments.Where(p => (string)p["method"] == "credit").Sum(p => Dec(p["amount"]));
             if (credit > 0)
             {
+                // credit_balance is the customer's available credit; owed = credit_limit - credit_balance.
                 var customer = data.Customer((string)body["customer_id"]);
                 if (customer == null || (string)customer["customer_type"] != "wholesale") return Reply.Error(400, "赊账需要批发客户。");
-                decimal owed = Dec(customer["credit_balance"]) + credit;
-                if (owed > Dec(customer["credit_limit"])) return Reply.Error(400, "超出赊账额度。");
-                customer["credit_balance"] = owed;
+                if (credit > Dec(customer["credit_balance"])) return Reply.Error(400, "超出赊账额度。");
+                customer["credit_balance"] = Dec(customer["credit_balance"]) - credit;
             }
 
             string number = "SO" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + data.NextId("order").PadLeft(4, '0');
@@ -366,7 +375,7 @@ namespace DraviDex.StandInServer
             if (balance > 0)
             {
                 var customer = data.Customer((string)order["customer_id"]);
-                if (customer != null) customer["credit_balance"] = Dec(customer["credit_balance"]) - balance;
+                if (customer != null) customer["credit_balance"] = Dec(customer["credit_balance"]) + balance;
             }
             order["refunded_balance"] = Dec(order["refunded_balance"]) + balance;
             order["refunded_online"] = Dec(order["refunded_online"]) + onlinePart;
@@ -499,8 +508,9 @@ namespace DraviDex.StandInServer
             var customer = data.Customer(customerId);
             decimal amount = Dec(body["amount"]);
             if (customer == null || (string)customer["customer_type"] != "wholesale") return Reply.Error(404, "批发客户不存在。");
-            if (amount <= 0 || amount > Dec(customer["credit_balance"])) return Reply.Error(400, "还款金额无效或超过欠款。");
-            customer["credit_balance"] = Dec(customer["credit_balance"]) - amount;
+            decimal owed = Dec(customer["credit_limit"]) - Dec(customer["credit_balance"]);
+            if (amount <= 0 || amount > owed) return Reply.Error(400, "还款金额无效或超过欠款。");
+            customer["credit_balance"] = Dec(customer["credit_balance"]) + amount;
             return Reply.Json(new JObject { ["credit_balance"] = customer["credit_balance"], ["amount"] = amount, ["message"] = "还款成功" });
         }
 

@@ -147,8 +147,8 @@ namespace DraviDex.Tests
             Assert.Equal(250, await points.GrantPointsAsync("c-m1", -50, "adjust", "E1", "Ann"));
 
             var repay = await new CreditRepaymentService(client).RepayAsync("c-w1", 50m, "cash", "Ann", "", null);
-            Assert.Equal(150m, repay.Balance);
-            await Assert.ThrowsAsync<DraviDexApiException>(() => new CreditRepaymentService(client).RepayAsync("c-w1", 500m, "cash", "Ann", "", null));
+            Assert.Equal(1850m, repay.Balance);
+            await Assert.ThrowsAsync<DraviDexApiException>(() => new CreditRepaymentService(client).RepayAsync("c-w1", 200m, "cash", "Ann", "", null));
         }
 
         [Fact]

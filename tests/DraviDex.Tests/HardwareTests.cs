@@ -20,15 +20,17 @@ namespace DraviDex.Tests
         private static readonly Encoding Gbk = Encoding.GetEncoding(936);
 
         /// <summary>Runs a print through the spooler stand-in and returns the bytes of the job it received.</summary>
-        internal static byte[] Spooled(Func<RawPrinterResult> print)
+        internal static byte[] Spooled(Func<RawPrinterResult> print) => Spooled(() => { var result = print(); Assert.True(result.Success, result.Error); return result.BytesWritten; });
+
+        /// <summary>Runs an action that prints once and returns the bytes the spooler received (checked against the written count when known).</summary>
+        internal static byte[] Spooled(Func<int> print)
         {
             string dir = Environment.GetEnvironmentVariable("DRAVIDEX_SPOOL_DIR");
             var before = Directory.GetFiles(dir).ToList();
-            var result = print();
-            Assert.True(result.Success, result.Error);
+            int written = print();
             string job = Assert.Single(Directory.GetFiles(dir).Except(before));
             byte[] bytes = File.ReadAllBytes(job);
-            Assert.Equal(result.BytesWritten, bytes.Length);
+            if (written >= 0) Assert.Equal(written, bytes.Length);
             return bytes;
         }
 

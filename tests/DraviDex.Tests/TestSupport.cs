@@ -68,3 +68,54 @@ namespace DraviDex.Tests
         public void Dispose() => Server.Dispose();
     }
 }
+
+namespace DraviDex.Tests
+{
+    using System.Threading.Tasks;
+    using DraviDex.Api;
+    using DraviDex.Desktop;
+
+    /// <summary>The program as App wires it (DesktopComposition) against a stand-in server, logged in.</summary>
+    internal sealed class Till : IDisposable
+    {
+        public Till(bool boss = false, Backend backend = null, string dataDirectory = null)
+        {
+            Backend = backend ?? new Backend();
+            DataDirectory = dataDirectory ?? TestSupport.NewFolder();
+            Composition = new DesktopComposition(Backend.Server.BaseUri, new Uri("https://127.0.0.1:" + Backend.Server.Port + "/updates/manifest.json"),
+                DataDirectory, TestSupport.NewFolder());
+            Composition.Initialize();
+            LoginSession login = null;
+            var viewModel = Composition.CreateLoginViewModel(Composition.CreateUpdateViewModel(() => { }), s => login = s);
+            LogIn(viewModel, boss ? Backend.BossPhone : Backend.CashierPhone, boss ? Backend.BossPassword : Backend.CashierPassword).GetAwaiter().GetResult();
+            if (login == null) throw new InvalidOperationException("login failed: " + viewModel.ErrorText);
+            Session = Composition.StartSession(login, () => LoggedOut = true);
+        }
+
+        public Backend Backend { get; }
+        public string DataDirectory { get; }
+        public DesktopComposition Composition { get; }
+        public CashierSession Session { get; }
+        public CashierViewModel Cashier => Session.ViewModel;
+        public bool LoggedOut { get; private set; }
+
+        public static async Task LogIn(LoginViewModel viewModel, string phone, string password, string merchant = Backend.Merchant)
+        {
+            if (viewModel.IsMerchantStep)
+            {
+                viewModel.MerchantId = merchant;
+                viewModel.ContinueToCredentials();
+            }
+            viewModel.Phone = phone;
+            viewModel.Password = password;
+            await viewModel.LoginAsync();
+        }
+
+        public void Dispose()
+        {
+            Session.Dispose();
+            Composition.Dispose();
+            Backend.Dispose();
+        }
+    }
+}

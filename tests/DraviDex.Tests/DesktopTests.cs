@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DraviDex.Api;
+using DraviDex.Desktop;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace DraviDex.Tests
+{
+    public class StartAndLoginTests
+    {
+        [Fact]
+        public async Task LoginSavesTheIdentityWhichTheNextStartRestores()
+        {
+            using (var till = new Till())
+            {
+                Assert.Equal("Ann", till.Cashier.EmployeeDisplayName);
+                var restarted = new DesktopComposition(till.Backend.Server.BaseUri, till.Composition.UpdateManifestUri, till.DataDirectory, till.DataDirectory);
+                restarted.Initialize();
+                LoginSession login = null;
+                var viewModel = restarted.CreateLoginViewModel(null, s => login = s);
+                Assert.True(viewModel.IsCredentialsStep);
+                Assert.Equal(Backend.Merchant, viewModel.MerchantId);
+                Assert.Equal(Backend.CashierPhone, viewModel.Phone);
+                await Till.LogIn(viewModel, Backend.CashierPhone, "wrong");
+                Assert.Null(login);
+                Assert.NotEmpty(viewModel.ErrorText);
+                await Till.LogIn(viewModel, Backend.BossPhone, Backend.BossPassword);
+                Assert.True(login.IsBoss);
+                Assert.Equal(login.AccessToken, restarted.SessionStore.Load().AccessToken);
+            }
+        }
+    }
+}
