@@ -5,8 +5,10 @@ set -uo pipefail
 cd "$(dirname "$0")"
 dotnet build DraviDex.sln -nologo -v q -clp:ErrorsOnly || exit 1
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: *//')
-runner="$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=tests/DraviDex.Tests/bin/Debug/net48
+# The runner runs from the test folder without an AppDomain of its own, so that the program's code
+# sees an entry assembly and the test folder as its base directory (SQLite native, stand-in seed).
+cp "$pkgs"/xunit.runner.console/2.9.3/tools/net48/xunit.* "$out"/
 mkdir -p .test-out
 # Mono's SerialPort sets DTR/RTS, which a pty refuses: the shim answers those ioctls (stubs/native).
 gcc -shared -fPIC -O2 -o .test-out/libdravidex_ptyshim.so stubs/native/ptyshim.c -ldl || exit 1
@@ -14,7 +16,7 @@ shim="$PWD/.test-out/libdravidex_ptyshim.so"
 # The spooler stand-in writes each raw print job into this folder.
 export DRAVIDEX_SPOOL_DIR="$PWD/.test-out/spool"
 rm -rf "$DRAVIDEX_SPOOL_DIR" && mkdir -p "$DRAVIDEX_SPOOL_DIR"
-(cd "$out" && xvfb-run -a env LD_PRELOAD="$shim" mono "$runner" DraviDex.Tests.dll -noshadow -parallel none "$@") 2>&1 | tee .test-out/xunit.log
+(cd "$out" && xvfb-run -a env LD_PRELOAD="$shim" mono xunit.console.exe DraviDex.Tests.dll -noshadow -noappdomain -parallel none "$@") 2>&1 | tee .test-out/xunit.log
 rc=${PIPESTATUS[0]}
 line=$(grep -E 'Total: [0-9]+' .test-out/xunit.log | tail -n 1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line")

@@ -16,6 +16,7 @@ namespace DraviDex.Desktop
         private DesktopComposition _composition;
         private CashierSession _session;
         private LoginWindow _loginWindow;
+        private UpdateViewModel _update;
 
         public UiLocalizationService Localization { get; private set; }
 
@@ -57,8 +58,9 @@ namespace DraviDex.Desktop
 
         private void ShowLogin()
         {
-            var update = _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown()));
-            _loginWindow = new LoginWindow(_composition.CreateLoginViewModel(update, OnLoggedIn));
+            // One update view model: the login's check shows its result on the system page's update tab.
+            _update = _update ?? _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown()));
+            _loginWindow = new LoginWindow(_composition.CreateLoginViewModel(_update, OnLoggedIn));
             _loginWindow.Closed += (_, _) => { if (_session == null) Shutdown(); };
             _loginWindow.Show();
         }
@@ -79,7 +81,7 @@ namespace DraviDex.Desktop
                 s.ServerSalesHistory, s.FindLocalSaleOrder, s.ReturnServerOrder, s.LoadShift, s.CloseShift, s.Logout, login.EmployeeName,
                 s.CreditRepayment, s.OutboxStore, s.DrainOutbox, login.IsBoss, s.ShiftAuditStore, s.ReturnReceiptRepository,
                 s.CustomerDisplayPreferences, s.QuickSaleReports, s.MemberLookup, s.PromoSlideLibrary, s.PromoUploads,
-                _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown())), s.UiPreferencesStore, s.PointsMall,
+                _update, s.UiPreferencesStore, s.PointsMall,
                 s.LoadShiftHistory, s.TestMode, new PaymentAnnouncementService());
             MainWindow = cashier;
             cashier.Show();
