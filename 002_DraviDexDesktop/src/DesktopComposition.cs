@@ -188,8 +188,11 @@ namespace DraviDex.Desktop
         public Task<IReadOnlyList<WholesaleCustomer>> SearchCustomers(string keyword) => WholesaleCustomers.SearchAsync(keyword, 50, None);
         public Task<SalesReturnResult> ReturnOrder(string clientOrderId, string reason) => Returns.ReturnByClientOrderIdAsync(clientOrderId, reason, None);
         public Task<JObject> FindLocalSaleOrder(string clientOrderId) => Orders.FindByClientOrderIdAsync(clientOrderId, None);
+        /// <summary>Without quantities (the return window's whole-order button) the whole order is returned.</summary>
         public Task<SalesReturnResult> ReturnServerOrder(string orderId, IReadOnlyDictionary<string, decimal> quantities, string reason) =>
-            Returns.ReturnByOrderIdAsync(orderId, reason, quantities, None);
+            quantities == null
+                ? Returns.ReturnByOrderIdAsync(orderId, reason, (IReadOnlyList<string>)null, None)
+                : Returns.ReturnByOrderIdAsync(orderId, reason, quantities, None);
         public Task<ServerShiftSummary> LoadShift() => Shifts.GetCurrentAsync(None);
         public Task<ServerShiftCloseResult> CloseShift(string employeeName) => Shifts.CloseAsync(employeeName, None);
         public Task<int> DrainOutbox() => Outbox.DrainAsync(50, None);
