@@ -136,7 +136,11 @@ namespace DraviDex.Tests
             Assert.Single(Cashier.Lines);
             Assert.Empty(_till.Session.SalesRepository.ListRecent(Backend.Merchant, 10));
             _till.Backend.MarkPaid("134511112222333302");
+            // The payment voice (System.Speech, Windows only) speaks for the kind each checkout raises.
+            PaymentCompletedEventArgs paid = null;
+            Cashier.PaymentCompleted += (_, e) => paid = e;
             Assert.True(await Cashier.CheckoutWeChatAsync("134511112222333302"));
+            Assert.Equal(PaymentAnnouncementKind.WeChat, paid.Kind);
             Assert.Empty(Cashier.Lines);
             Assert.Equal(1, (await _till.Session.LoadShift()).OrderCount);
             Assert.Equal(3.5m, (await _till.Session.LoadShift()).WeChatTotal);
@@ -150,7 +154,11 @@ namespace DraviDex.Tests
             for (int i = 0; i < 10; i++) Cashier.AddCachedGoods(water);
             Assert.Equal(15.00m, Cashier.NetTotal);
             Assert.False(await Cashier.CheckoutCombinedAsync(5m, 5m));
+            PaymentCompletedEventArgs paid = null;
+            Cashier.PaymentCompleted += (_, e) => paid = e;
             Assert.True(await Cashier.CheckoutCombinedAsync(5m, 10m));
+            Assert.Equal(PaymentAnnouncementKind.Combined, paid.Kind);
+            Assert.Equal(15m, paid.Amount);
             var customer = Assert.Single(await _till.Session.SearchCustomers("巴扎"));
             Assert.Equal(1790m, customer.CreditBalance);
             Cashier.SetWholesaleCustomer(customer);
