@@ -161,6 +161,9 @@ namespace DraviDex.Tests
             Assert.Equal(15m, paid.Amount);
             var customer = Assert.Single(await _till.Session.SearchCustomers("巴扎"));
             Assert.Equal(1790m, customer.CreditBalance);
+            _till.Backend.Server.Pause();
+            Assert.Equal(1790m, Assert.Single(await _till.Session.SearchCustomers("二道桥")).CreditBalance);
+            _till.Backend.Server.Resume();
             Cashier.SetWholesaleCustomer(customer);
             Assert.Equal(210m, Cashier.OutstandingCredit);
             var repaid = await _till.Session.CreditRepayment.RepayAsync(customer.Id, 210m, "cash", "Ann", "", null);
