@@ -158,11 +158,11 @@ namespace DraviDex.StandInServer
             switch (method + " " + path)
             {
                 case "GET channel-goods/pos/": return Page(data.Goods, query);
-                case "GET combos/": return Page(new JArray(data.Combos.Where(c => (int)c["available_sets"] >= 0)), query);
+                case "GET combos/": return Page(data.Combos, query);
                 case "POST sales-orders/": return CreateOrder(data, body, user);
                 case "GET sales-orders/": return ListOrders(data, query);
                 case "GET sales-orders/quick-sale-report/": return QuickSaleReport(data, query);
-                case "GET shift/current/": return CurrentShift(data);
+                case "GET shift/current/": return Reply.Json(CurrentShift(data));
                 case "POST shift/close/": return CloseShift(data, query["employee_name"]);
                 case "GET shift/history/": return Page(new JArray(Enumerable.Reverse(data.Shifts)), query);
                 case "GET customers/": return Customers(data, query);
@@ -408,11 +408,12 @@ namespace DraviDex.StandInServer
             return Reply.Json(new JObject { ["items"] = new JArray(rows) });
         }
 
-        private static Reply CurrentShift(DataSet data)
+        /// <summary>The open shift: totals of the orders no shift has closed yet.</summary>
+        private static JObject CurrentShift(DataSet data)
         {
             var orders = data.ShiftOrders().ToList();
             Func<string, decimal> paid = m => orders.SelectMany(o => o["payments"]).Where(p => (string)p["method"] == m).Sum(p => Dec(p["amount"]));
-            return Reply.Json(new JObject
+            return new JObject
             {
                 ["order_count"] = orders.Count, ["total_amount"] = orders.Sum(o => Dec(o["payable_amount"])),
                 ["cash_total"] = paid("cash"), ["wxpay_total"] = paid("wechat_scan"), ["credit_total"] = paid("credit"),
@@ -423,12 +424,12 @@ namespace DraviDex.StandInServer
                     ["payment_method"] = o["payment_method"], ["net_amount"] = o["net_amount"], ["discount"] = o["discount"],
                     ["status"] = o["status"], ["item_count"] = ((JArray)o["items"]).Count
                 }))
-            });
+            };
         }
 
         private static Reply CloseShift(DataSet data, string employeeName)
         {
-            var current = (JObject)CurrentShiftBody(data);
+            var current = CurrentShift(data);
             var shift = new JObject
             {
                 ["id"] = "S" + data.NextId("shift").PadLeft(4, '0'), ["employee_name"] = employeeName ?? "",
@@ -441,8 +442,6 @@ namespace DraviDex.StandInServer
             data.ShiftStart = DateTime.UtcNow;
             return Reply.Json(new JObject { ["ok"] = true, ["shift_id"] = shift["id"], ["order_count"] = shift["order_count"], ["total_amount"] = shift["total_amount"] });
         }
-
-        private static JToken CurrentShiftBody(DataSet data) => JObject.Parse(Encoding.UTF8.GetString(CurrentShift(data).Body));
 
         private static Reply Customers(DataSet data, System.Collections.Specialized.NameValueCollection query)
         {
