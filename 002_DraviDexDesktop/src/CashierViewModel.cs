@@ -1279,9 +1279,7 @@ namespace DraviDex.Desktop
                 var cashReceipt = BuildReceipt(orderNumber, "现金", cashReceived, cashChange);
                 CommitLocalStock();
                 RecordSale(request.ClientOrderId, orderNumber, "synced", "现金");
-                _cart.Clear();
-                _clientOrderId = null;
-                RefreshLines();
+                ResetTransactionalState();
                 StatusText = "收款成功，订单 " + (string.IsNullOrWhiteSpace(orderNumber) ? "已创建" : orderNumber);
                 PushCustomerTimeline("已付款", "现金 · 订单 " + (string.IsNullOrWhiteSpace(orderNumber) ? "已创建" : orderNumber), request.PayableAmount);
                 RaisePaymentCompleted(PaymentAnnouncementKind.Cash, request.PayableAmount, cashChange);
@@ -1298,9 +1296,7 @@ namespace DraviDex.Desktop
                         var pendingReceipt = BuildReceipt(request.ClientOrderId, "现金（待同步）");
                         CommitLocalStock();
                         RecordSale(request.ClientOrderId, string.Empty, "pending", "现金");
-                        _cart.Clear();
-                        _clientOrderId = null;
-                        RefreshLines();
+                        ResetTransactionalState();
                         StatusText = "网络不可用，现金订单已保存在本机，联网后自动补传。";
                         PushCustomerTimeline("现金已收，待同步", "网络恢复后自动上传订单", request.PayableAmount);
                         RaisePaymentCompleted(PaymentAnnouncementKind.Cash, request.PayableAmount, cashChange);
@@ -1365,9 +1361,7 @@ namespace DraviDex.Desktop
                     var wechatReceipt = BuildReceipt(orderNumber, "微信");
                     CommitLocalStock();
                     RecordSale(request.ClientOrderId, orderNumber, "synced", "微信");
-                    _cart.Clear();
-                    _clientOrderId = null;
-                    RefreshLines();
+                    ResetTransactionalState();
                     StatusText = "微信收款成功，订单 " + (string.IsNullOrWhiteSpace(orderNumber) ? "已创建" : orderNumber);
                     PushCustomerTimeline("微信已付款", "订单 " + (string.IsNullOrWhiteSpace(orderNumber) ? "已创建" : orderNumber), request.PayableAmount);
                     RaisePaymentCompleted(PaymentAnnouncementKind.WeChat, request.PayableAmount);
@@ -1449,9 +1443,7 @@ namespace DraviDex.Desktop
                 var combinedReceipt = BuildReceipt(orderNumber, "现金+赊账");
                 CommitLocalStock();
                 RecordSale(request.ClientOrderId, orderNumber, "synced", "现金+赊账");
-                _cart.Clear();
-                _clientOrderId = null;
-                RefreshLines();
+                ResetTransactionalState();
                 StatusText = "组合收款成功，现金 ￥" + cashAmount.ToString("0.00") + "，赊账 ￥" + creditAmount.ToString("0.00");
                 PushCustomerTimeline("已付款", "现金 ￥" + cashAmount.ToString("0.00") + " + 赊账 ￥" + creditAmount.ToString("0.00"), cashAmount + creditAmount);
                 RaisePaymentCompleted(PaymentAnnouncementKind.Combined, cashAmount + creditAmount);

@@ -129,6 +129,22 @@ namespace DraviDex.Tests
         }
 
         [Fact]
+        public async Task APaidSaleLeavesNoDiscountOrMemberToTheNext()
+        {
+            var water = await SyncedGoods("g1");
+            Cashier.SetMember((await _till.Session.MemberLookup.SearchAsync("张三", default)).Single());
+            Cashier.AddCachedGoods(water);
+            Cashier.AddCachedGoods(water);
+            Cashier.Discount = 0.5m;
+            Cashier.RoundOff = 0.1m;
+            await Cashier.CheckoutCashAsync(10m, 7.2m);
+            Assert.StartsWith("收款成功", Cashier.StatusText);
+            Cashier.AddCachedGoods(water);
+            Assert.Equal(2.00m, Cashier.NetTotal);
+            Assert.Equal(string.Empty, Cashier.SelectedCustomerId);
+        }
+
+        [Fact]
         public async Task WeChatPayStaysUnpaidUntilTheCodePays()
         {
             Cashier.AddCachedGoods(await SyncedGoods("g2"));
