@@ -1,9 +1,11 @@
 /*
- * The program's entry point. OnStartup takes the single-instance guard, restores the UI language,
- * shows the environment check (MainWindow) when the machine is not ready, prepares the data
- * folder and database through DesktopComposition, and opens the login. A successful login opens
- * the cashier window for that session; logging out after the shift handover closes it and returns
- * to the login. App only opens and closes windows: DesktopComposition does the wiring.
+ * The program's entry point. OnStartup takes the single-instance guard, restores the UI language
+ * (applied to every window as it loads), shows the environment check (MainWindow) when the machine
+ * is not ready, prepares the data folder and database through DesktopComposition, and opens the
+ * cashier window for the session saved at the last login, or else the login. A successful login
+ * opens the cashier window for that session; logging out after the shift handover closes it,
+ * clears the saved session and returns to the login. App only opens and closes windows:
+ * DesktopComposition does the wiring.
  */
 using System;
 using System.Windows;
@@ -33,6 +35,8 @@ namespace DraviDex.Desktop
             {
                 _composition = DesktopComposition.FromSettings();
                 Localization = new UiLocalizationService(_composition.LanguageStore);
+                EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+                    new RoutedEventHandler((window, _) => Localization.Apply((Window)window)));
                 // TLS 1.2 is switched on before the check, which asks for it.
                 DraviDex.Core.Platform.Tls12Enabler.Enable();
                 var environment = new StartupViewModel();
@@ -47,7 +51,10 @@ namespace DraviDex.Desktop
                     }
                 }
                 _composition.Initialize();
-                ShowLogin();
+                // One update view model: the login's check shows its result on the system page's update tab.
+                _update = _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown()));
+                var saved = _composition.ResumeSavedSession();
+                if (saved != null) OnLoggedIn(saved); else ShowLogin();
             }
             catch (Exception ex)
             {
@@ -58,8 +65,6 @@ namespace DraviDex.Desktop
 
         private void ShowLogin()
         {
-            // One update view model: the login's check shows its result on the system page's update tab.
-            _update = _update ?? _composition.CreateUpdateViewModel(() => Dispatcher.Invoke(() => Shutdown()));
             _loginWindow = new LoginWindow(_composition.CreateLoginViewModel(_update, OnLoggedIn));
             _loginWindow.Closed += (_, _) => { if (_session == null) Shutdown(); };
             _loginWindow.Show();
@@ -85,7 +90,7 @@ namespace DraviDex.Desktop
                 s.LoadShiftHistory, s.TestMode, new PaymentAnnouncementService());
             MainWindow = cashier;
             cashier.Show();
-            _loginWindow.Close();
+            _loginWindow?.Close();
         }
 
         protected override void OnExit(ExitEventArgs e)

@@ -2,7 +2,8 @@
  * The program's wiring, kept free of WPF types so that tests build the same graph: App calls it
  * and only opens the windows. The settings come from App.config (ApiBaseUrl, UpdateManifestUrl);
  * the data folder is LocalApplicationData\DRAVIDEX-Lite, where the code already keeps its files.
- * Initialize prepares the database; CreateLoginViewModel restores the saved identity; on login,
+ * Initialize prepares the database; ResumeSavedSession hands back the session saved at the last
+ * login; CreateLoginViewModel restores the saved identity; on login (or a resumed session),
  * StartSession builds every service, repository, store and printer of one signed-in session,
  * including the CashierViewModel, and holds what App hands to CashierWindow.
  */
@@ -79,9 +80,18 @@ namespace DraviDex.Desktop
             return login;
         }
 
+        /// <summary>The session saved at the last login, set on the client as AuthenticationService sets it; null when none.</summary>
+        public LoginSession ResumeSavedSession()
+        {
+            var session = SessionStore.Load();
+            if (session != null) Client.SetSession(session.AccessToken);
+            return session;
+        }
+
+        /// <summary>Logging out also clears the saved session, so that the next start shows the login.</summary>
         public CashierSession StartSession(LoginSession session, Action logout)
         {
-            return new CashierSession(this, session, logout);
+            return new CashierSession(this, session, () => { SessionStore.Clear(); logout(); });
         }
 
         public void Dispose() => Client?.Dispose();

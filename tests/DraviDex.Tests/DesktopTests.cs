@@ -35,5 +35,33 @@ namespace DraviDex.Tests
                 Assert.Equal(login.AccessToken, restarted.SessionStore.Load().AccessToken);
             }
         }
+
+        [Fact]
+        public async Task TheNextStartResumesTheSavedSessionUntilLogout()
+        {
+            using (var till = new Till())
+            {
+                DesktopComposition Restart()
+                {
+                    var composition = new DesktopComposition(till.Backend.Server.BaseUri, till.Composition.UpdateManifestUri, till.DataDirectory, till.DataDirectory);
+                    composition.Initialize();
+                    return composition;
+                }
+                bool loggedOut = false;
+                using (var restarted = Restart())
+                using (var session = restarted.StartSession(restarted.ResumeSavedSession(), () => loggedOut = true))
+                {
+                    Assert.Equal(Backend.Merchant, session.Session.MerchantId);
+                    Assert.Equal(till.Session.Session.EmployeeId, session.Session.EmployeeId);
+                    await session.ViewModel.SyncProductsAsync();
+                    session.ViewModel.AddCachedGoods(session.Goods.GetById(Backend.Merchant, "g1"));
+                    await session.ViewModel.CheckoutCashAsync(2m, 0m);
+                    Assert.StartsWith("收款成功", session.ViewModel.StatusText);
+                    session.Logout();
+                }
+                Assert.True(loggedOut);
+                using (var next = Restart()) Assert.Null(next.ResumeSavedSession());
+            }
+        }
     }
 }

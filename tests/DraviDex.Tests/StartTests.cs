@@ -47,7 +47,7 @@ namespace DraviDex.Tests
                 var texts = JObject.Parse(reader.ReadToEnd());
                 Assert.Equal("كىرىش", (string)texts["登录"]);
                 Assert.Contains("{message}", (string)texts["登录失败：{message}"]);
-                Assert.All(new[] { "商户号", "手机号", "密码", "收银", "设备", "结账", "现金收款", "微信收款" }, key => Assert.NotNull(texts[key]));
+                Assert.All(new[] { "商户号", "手机号", "密码", "收银", "设备", "结账", "现金收款", "微信收款", "版本更新", "整单调整", "交班汇总" }, key => Assert.NotNull(texts[key]));
             }
         }
 
