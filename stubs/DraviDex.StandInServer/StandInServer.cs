@@ -7,8 +7,12 @@
  * labels, the merchant profile, promo uploads with their own upload page and file route, and test
  * mode (a separate data set while X-ALD-Test-Mode is sent). WeChat code pay answers unpaid for
  * every code unless a test marked the code paid through the stand-in-only route
- * POST /stand-in/wxpay/mark-paid/ {"auth_code": ...}.
- *   mono DraviDex.StandInServer.exe [port]      (default port 8765)
+ * POST /stand-in/wxpay/mark-paid/ {"auth_code": ...}. The same routes are served over https on the
+ * next port, through a TLS front (standin-https.pfx, a self-signed certificate for 127.0.0.1) that
+ * relays each connection to the plain listener; the update manifest and package are fetched there.
+ * Login tokens are derived from the merchant and the account, so they outlive a restart.
+ *   mono DraviDex.StandInServer.exe [port] [--update <version> <folder>]
+ * (default port 8765, https on port + 1); --update publishes the folder as a signed update.
  */
 using System;
 using System.Collections.Generic;
@@ -16,8 +20,14 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -26,46 +36,62 @@ namespace DraviDex.StandInServer
     public sealed class StandInServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        private readonly TcpListener _https;
+        private readonly X509Certificate2 _certificate;
         private readonly object _gate = new object();
         private readonly JObject _seed;
         private readonly DataSet _live;
         private readonly DataSet _test;
-        private readonly Dictionary<string, JObject> _tokens = new Dictionary<string, JObject>();
         private readonly HashSet<string> _paidCodes = new HashSet<string>();
         private readonly Dictionary<string, JObject> _trades = new Dictionary<string, JObject>();
         private readonly Dictionary<string, List<UploadedFile>> _uploads = new Dictionary<string, List<UploadedFile>>();
         private readonly Dictionary<string, Tuple<string, byte[]>> _published = new Dictionary<string, Tuple<string, byte[]>>();
         private JObject _testMode = new JObject { ["active"] = false, ["enabled_by"] = "", ["enabled_at"] = null };
 
-        private StandInServer(int port, JObject seed)
+        private StandInServer(int port, JObject seed, int httpsPort)
         {
             Port = port;
             _seed = seed;
             _live = new DataSet(seed);
             _test = new DataSet(seed);
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _https = new TcpListener(IPAddress.Loopback, httpsPort);
+            _certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "standin-https.pfx"), string.Empty);
         }
 
         public int Port { get; }
+        public int HttpsPort => ((IPEndPoint)_https.LocalEndpoint).Port;
         public string Root => "http://127.0.0.1:" + Port + "/";
+        public string HttpsRoot => "https://127.0.0.1:" + HttpsPort + "/";
         public Uri BaseUri => new Uri(Root + "api/");
 
         public static void Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 8765;
-            using (var server = Start(port))
+            int port = args.Length > 0 && args[0] != "--update" ? int.Parse(args[0], CultureInfo.InvariantCulture) : 8765;
+            using (var server = Start(port, httpsPort: port + 1))
             {
-                Console.WriteLine("DraviDex stand-in server on " + server.BaseUri + " (Ctrl+C stops it)");
+                Console.WriteLine("DraviDex stand-in server on " + server.BaseUri + " and " + server.HttpsRoot + " (Ctrl+C stops it)");
+                int update = Array.IndexOf(args, "--update");
+                if (update >= 0 && args.Length > update + 2)
+                {
+                    string folder = Path.GetFullPath(args[update + 2]).TrimEnd(Path.DirectorySeparatorChar);
+                    var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
+                        .ToDictionary(file => file.Substring(folder.Length + 1).Replace('\\', '/'), File.ReadAllBytes);
+                    Console.WriteLine("Update " + args[update + 1] + " published: " + UpdatePublisher.Publish(server, args[update + 1], files));
+                }
                 Thread.Sleep(Timeout.Infinite);
             }
         }
 
-        public static StandInServer Start(int port, string seedPath = null)
+        /// <summary>Starts on the port, and the TLS front on httpsPort (0: any free port).</summary>
+        public static StandInServer Start(int port, string seedPath = null, int httpsPort = 0)
         {
             seedPath = seedPath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json");
-            var server = new StandInServer(port, JObject.Parse(File.ReadAllText(seedPath)));
+            var server = new StandInServer(port, JObject.Parse(File.ReadAllText(seedPath)), httpsPort);
             server._listener.Start();
             new Thread(server.Loop) { IsBackground = true }.Start();
+            server._https.Start();
+            new Thread(server.ServeHttps) { IsBackground = true }.Start();
             return server;
         }
 
@@ -86,7 +112,36 @@ namespace DraviDex.StandInServer
 
         public void Dispose()
         {
+            _https.Stop();
             try { _listener.Stop(); _listener.Close(); } catch (ObjectDisposedException) { }
+        }
+
+        /// <summary>The TLS front: each connection is decrypted and relayed to the plain listener.</summary>
+        private void ServeHttps()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = _https.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                ThreadPool.QueueUserWorkItem(_ => Relay(client));
+            }
+        }
+
+        private void Relay(TcpClient client)
+        {
+            try
+            {
+                using (client)
+                using (var tls = new SslStream(client.GetStream()))
+                using (var plain = new TcpClient("127.0.0.1", Port))
+                {
+                    tls.AuthenticateAsServer(_certificate, false, SslProtocols.Tls12, false);
+                    var stream = plain.GetStream();
+                    Task.WaitAny(tls.CopyToAsync(stream), stream.CopyToAsync(tls));
+                }
+            }
+            catch (Exception) { }
         }
 
         private void Loop()
@@ -150,7 +205,8 @@ namespace DraviDex.StandInServer
             if (path == "auth/login/" && method == "POST") return Login(body, ownerLogin: true);
 
             string token = (request.Headers["Authorization"] ?? "").Replace("Bearer ", "").Trim();
-            if (!_tokens.TryGetValue(token, out var user)) return Reply.Error(401, "登录已失效，请重新登录。");
+            var user = _seed["users"].Cast<JObject>().FirstOrDefault(u => Token(u) == token);
+            if (user == null) return Reply.Error(401, "登录已失效，请重新登录。");
             bool testMode = request.Headers["X-ALD-Test-Mode"] == "1" && (bool)_testMode["active"];
             var data = testMode ? _test : _live;
             string[] parts = path.TrimEnd('/').Split('/');
@@ -207,11 +263,9 @@ namespace DraviDex.StandInServer
                 (string)u["phone"] == (string)body["phone"] && (string)u["password"] == (string)body["password"] && (bool)u["is_boss"] == ownerLogin);
             if (user == null) return Reply.Error(401, "手机号或密码错误。");
             if (!ownerLogin && (string)body["merchant_id"] != (string)merchant["merchant_id"]) return Reply.Error(401, "商户号或账号错误。");
-            string token = Guid.NewGuid().ToString("N");
-            _tokens[token] = user;
             return Reply.Json(new JObject
             {
-                ["access_token"] = token,
+                ["access_token"] = Token(user),
                 ["merchant_id"] = merchant["merchant_id"],
                 ["shop_name"] = merchant["shop_name"],
                 ["employee_id"] = user["employee_id"],
@@ -223,6 +277,14 @@ namespace DraviDex.StandInServer
                 ["enabled_features"] = new JObject(),
                 ["permissions"] = user["permissions"] ?? new JArray("*")
             });
+        }
+
+        /// <summary>The account's token: a hash of the merchant, phone and password.</summary>
+        private string Token(JObject user)
+        {
+            using (var hash = SHA256.Create())
+                return BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(
+                    _seed["merchant"]["merchant_id"] + "|" + user["phone"] + "|" + user["password"]))).Replace("-", "").ToLowerInvariant();
         }
 
         private static Reply Page(JArray all, System.Collections.Specialized.NameValueCollection query)
@@ -246,6 +308,8 @@ namespace DraviDex.StandInServer
             if (items == null || items.Count == 0) return Reply.Error(400, "订单没有商品。");
 
             var lines = new JArray();
+            // Stock and combo sets change only once every check has passed: a refused order changes nothing.
+            var stockChanges = new List<Action>();
             foreach (JObject item in items)
             {
                 string goodsId = (string)item["goods_id"], comboId = (string)item["combo_id"];
@@ -265,10 +329,10 @@ namespace DraviDex.StandInServer
                 {
                     var combo = data.Combos.Cast<JObject>().FirstOrDefault(c => (string)c["id"] == comboId);
                     if (combo == null) return Reply.Error(400, "套餐不存在：" + comboId);
-                    combo["available_sets"] = Math.Max(0, (int)combo["available_sets"] - (int)quantity);
+                    stockChanges.Add(() => combo["available_sets"] = Math.Max(0, (int)combo["available_sets"] - (int)quantity));
                     line["combo_components"] = new JArray(combo["items"].Select(c => new JObject
                         { ["goods_id"] = c["goods_id"], ["goods_name"] = c["goods_name"], ["quantity_per_set"] = c["quantity"] }));
-                    foreach (var component in combo["items"]) data.AddStock((string)component["goods_id"], -quantity * (int)component["quantity"]);
+                    foreach (var component in combo["items"]) stockChanges.Add(() => data.AddStock((string)component["goods_id"], -quantity * (int)component["quantity"]));
                 }
                 else if (!goodsId.StartsWith("quick_", StringComparison.Ordinal))
                 {
@@ -276,7 +340,7 @@ namespace DraviDex.StandInServer
                     if (goods == null) return Reply.Error(400, "商品不存在：" + goodsId);
                     line["base_unit"] = goods["base_unit"];
                     line["unit"] = goods["base_unit"];
-                    data.AddStock(goodsId, -quantity * (isBox ? boxQty : 1));
+                    stockChanges.Add(() => data.AddStock(goodsId, -quantity * (isBox ? boxQty : 1)));
                 }
                 lines.Add(line);
             }
@@ -291,6 +355,7 @@ namespace DraviDex.StandInServer
                 if (credit > Dec(customer["credit_balance"])) return Reply.Error(400, "超出赊账额度。");
                 customer["credit_balance"] = Dec(customer["credit_balance"]) - credit;
             }
+            stockChanges.ForEach(change => change());
 
             string number = "SO" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + data.NextId("order").PadLeft(4, '0');
             var order = new JObject

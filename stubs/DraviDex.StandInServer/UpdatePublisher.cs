@@ -2,7 +2,7 @@
  * Stand-in for the update publishing side of the back-end: packs files into an update zip, signs a
  * manifest for it with the private key in update-signing-private.xml (RSA PKCS#1 v1.5, SHA-256,
  * over the canonical manifest text), and has the stand-in server serve both under /updates/. The
- * manifest names the package by an https address on 127.0.0.1, as the client demands https.
+ * manifest names the package by the stand-in's https address on 127.0.0.1, as the client demands https.
  */
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace DraviDex.StandInServer
             string sha256;
             using (var hash = SHA256.Create()) sha256 = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", "").ToLowerInvariant();
             string packagePath = "updates/package-" + version + ".zip";
-            var packageUri = new Uri("https://127.0.0.1:" + server.Port + "/" + packagePath);
+            var packageUri = new Uri(server.HttpsRoot + packagePath);
             string canonical = string.Join("\n", "DRAVIDEX-UPDATE-MANIFEST-V1", "version=" + version, "architecture=" + architecture.ToLowerInvariant(),
                 "url=" + packageUri.AbsoluteUri, "sha256=" + sha256, "mandatory=" + (mandatory ? "true" : "false"), "key_id=" + KeyId,
                 "notes_base64=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(notes)));
@@ -49,7 +49,7 @@ namespace DraviDex.StandInServer
             };
             server.Publish(packagePath, "application/zip", package);
             server.Publish("updates/manifest.json", "application/json", Encoding.UTF8.GetBytes(manifest.ToString()));
-            return new Uri("https://127.0.0.1:" + server.Port + "/updates/manifest.json");
+            return new Uri(server.HttpsRoot + "updates/manifest.json");
         }
     }
 }

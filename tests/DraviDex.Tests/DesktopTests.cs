@@ -48,6 +48,9 @@ namespace DraviDex.Tests
                     return composition;
                 }
                 bool loggedOut = false;
+                // The stand-in restarts too: the token the program saved stays valid.
+                till.Backend.Server.Dispose();
+                using (DraviDex.StandInServer.StandInServer.Start(till.Backend.Server.Port))
                 using (var restarted = Restart())
                 using (var session = restarted.StartSession(restarted.ResumeSavedSession(), () => loggedOut = true))
                 {

@@ -188,6 +188,32 @@ namespace DraviDex.Tests
         }
 
         [Fact]
+        public async Task ACreditOrderTheServerRefusesKeepsTheCartAndChangesNoStock()
+        {
+            var seed = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json")));
+            seed["customers"].Single(c => (string)c["id"] == "c-w1")["credit_balance"] = 20;
+            string seedPath = Path.Combine(TestSupport.NewFolder(), "seed.json");
+            File.WriteAllText(seedPath, seed.ToString());
+            using (var first = new Till(backend: new Backend(seedPath)))
+            using (var second = new Till(backend: first.Backend))
+            {
+                // Both tills pick the customer while 20.00 of credit is left; the first sale spends 15.00 of it.
+                foreach (var till in new[] { first, second })
+                {
+                    await till.Cashier.SyncProductsAsync();
+                    till.Cashier.SetWholesaleCustomer(Assert.Single(await till.Session.SearchCustomers("巴扎")));
+                    for (int i = 0; i < 10; i++) till.Cashier.AddCachedGoods(till.Session.Goods.GetById(Backend.Merchant, "g1"));
+                }
+                Assert.True(await first.Cashier.CheckoutCombinedAsync(0m, 15m));
+                Assert.False(await second.Cashier.CheckoutCombinedAsync(0m, 15m));
+                Assert.Contains("超出赊账额度", second.Cashier.StatusText);
+                Assert.Equal(10m, Assert.Single(second.Cashier.Lines).Quantity);
+                await second.Cashier.SyncProductsAsync();
+                Assert.Equal(190m, second.Session.Goods.GetById(Backend.Merchant, "g1").Stock);
+            }
+        }
+
+        [Fact]
         public async Task HoldResumeAndDeleteOrders()
         {
             var water = await SyncedGoods("g1");

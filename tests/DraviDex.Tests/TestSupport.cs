@@ -82,7 +82,7 @@ namespace DraviDex.Tests
         {
             Backend = backend ?? new Backend();
             DataDirectory = dataDirectory ?? TestSupport.NewFolder();
-            Composition = new DesktopComposition(Backend.Server.BaseUri, new Uri("https://127.0.0.1:" + Backend.Server.Port + "/updates/manifest.json"),
+            Composition = new DesktopComposition(Backend.Server.BaseUri, new Uri(Backend.Server.HttpsRoot + "updates/manifest.json"),
                 DataDirectory, TestSupport.NewFolder());
             Composition.Initialize();
             LoginSession login = null;

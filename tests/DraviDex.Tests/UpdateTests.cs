@@ -22,50 +22,57 @@ namespace DraviDex.Tests
 
         public void Dispose() => _backend.Dispose();
 
-        /// <summary>Carries the client's https requests to the stand-in's plain http on 127.0.0.1.</summary>
-        private sealed class HttpsToLoopback : HttpClientHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = "http" }.Uri;
-                return base.SendAsync(request, cancellationToken);
-            }
-        }
-
         private Uri Publish(string version) =>
             UpdatePublisher.Publish(_backend.Server, version, new Dictionary<string, byte[]> { ["DraviDex.Desktop.exe"] = Encoding.ASCII.GetBytes("new " + version), ["Updater/readme.txt"] = new byte[] { 1 } });
 
+        /// <summary>The update check as DesktopComposition makes it, against a manifest on the stand-in's https front.</summary>
+        private static UpdateViewModel Update(Uri manifestUri) =>
+            new DesktopComposition(new Uri("http://127.0.0.1/api/"), manifestUri, TestSupport.NewFolder(), TestSupport.NewFolder()).CreateUpdateViewModel(() => { });
+
         [Fact]
-        public async Task ANewerVersionIsFoundDownloadedAndVerified()
+        public async Task AnUpdatePublishedFromTheStandInsCommandLineIsFoundDownloadedAndVerified()
         {
-            var manifestUri = Publish("99.1.0");
-            using (var downloads = new UpdateDownloadService(new HttpsToLoopback()))
+            string folder = TestSupport.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "DraviDex.Desktop.exe"), "new");
+            int port;
+            do port = new Random().Next(20000, 60000); while (!Free(port) || !Free(port + 1));
+            var standIn = Process.Start(new ProcessStartInfo("mono", "DraviDex.StandInServer.exe " + port + " --update 99.1.0 \"" + folder + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            try
             {
-                var update = new UpdateViewModel(manifestUri, downloads, TestSupport.NewFolder(), () => { });
+                while (!standIn.StandardOutput.ReadLine().StartsWith("Update 99.1.0 published")) { }
+                var update = Update(new Uri("https://127.0.0.1:" + (port + 1) + "/updates/manifest.json"));
                 await update.CheckOnlyAsync();
                 Assert.True(update.HasUpdate, update.StatusText);
                 Assert.Equal("99.1.0", update.LatestVersion);
-                var manifest = await downloads.DownloadManifestAsync(manifestUri, CancellationToken.None);
-                string package = await downloads.DownloadVerifiedAsync(manifest, TestSupport.NewFolder(), CancellationToken.None);
-                Assert.EndsWith("DRAVIDEX-Lite-x64-99.1.0.zip", package);
-
+                // Downloaded and verified; the hand-over then finds no updater in this install folder.
                 await update.InstallAvailableAsync();
-                Assert.StartsWith("更新失败", update.StatusText);
-                Assert.Contains("DraviDex.Updater.exe", update.StatusText);
+                Assert.Equal("更新失败：未找到 DraviDex.Updater.exe。", update.StatusText);
+                Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DRAVIDEX-Lite", "updates", "DRAVIDEX-Lite-x64-99.1.0.zip")));
             }
+            finally
+            {
+                standIn.Kill();
+            }
+        }
+
+        private static bool Free(int port)
+        {
+            try { var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port); probe.Start(); probe.Stop(); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
         }
 
         [Fact]
         public async Task TheSameOrOlderVersionIsCurrentAndTamperingIsRefused()
         {
             var manifestUri = Publish("0.0.1");
-            using (var downloads = new UpdateDownloadService(new HttpsToLoopback()))
-            {
-                var update = new UpdateViewModel(manifestUri, downloads, TestSupport.NewFolder(), () => { });
-                await update.CheckOnlyAsync();
-                Assert.False(update.HasUpdate);
-                Assert.StartsWith("当前已是最新版本", update.StatusText);
+            var update = Update(manifestUri);
+            await update.CheckOnlyAsync();
+            Assert.False(update.HasUpdate);
+            Assert.StartsWith("当前已是最新版本", update.StatusText);
 
+            using (var downloads = new UpdateDownloadService())
+            {
                 var manifest = JObject.Parse(await new HttpClient().GetStringAsync(_backend.Server.Root + "updates/manifest.json"));
                 manifest["version"] = "99.9.9";
                 _backend.Server.Publish("updates/manifest.json", "application/json", Encoding.UTF8.GetBytes(manifest.ToString()));
