@@ -258,10 +258,11 @@ namespace DraviDex.Desktop
                 _promoSlideLibrary, promoUploads, updateViewModel, uiPreferencesStore,
                 () => _customerDisplaySession.IsOpen, () => OpenCustomerDisplay(userInitiated: true), CloseCustomerDisplay, testModeService);
             ManagementCenter.ConfigureShiftHistory(_shiftAuditStore, _loadShiftHistory);
-            // The DataContext is set after all wiring, and the action rail is built here so it is
-            // populated when the window first renders.
+            // The DataContext is set after all wiring, and the saved preferences are applied here
+            // (card and button sizes, secondary categories, the action rail) before the window
+            // first renders.
             DataContext = viewModel;
-            RebuildActionButtons();
+            ApplyUiPreferences(_uiPreferences);
             TopBar.BarcodeRequested += delegate { ScanBox.Focus(); };
             TopBar.HoldRequested += delegate { _viewModel.HoldCurrentOrder(); };
             TopBar.ResumeRequested += delegate { ShowHeldOrders(); };
@@ -1156,9 +1157,10 @@ private void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
         }
 
         /// <summary>
-        /// The "pos" page hides the secondary workspace overlay. Every other page shows it, passes
-        /// the page to the management center and sets a translated header; an unrecognized page
-        /// leaves the previous header text in place.
+        /// The "pos" page hides the secondary workspace overlay. Every other page shows it with its
+        /// own button strip (the page grid tagged with its name), passes the page to the management
+        /// center and sets a translated header; an unrecognized page leaves the previous header
+        /// text in place.
         /// </summary>
         private void OnNavigationPageSelected(string page)
         {
@@ -1170,6 +1172,8 @@ private void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
             }
 
             SecondaryWorkspace.Visibility = Visibility.Visible;
+            foreach (var pageGrid in new[] { StorePage, MemberPage, ReportsPage, DevicePage, SystemPage })
+                pageGrid.Visibility = Equals(pageGrid.Tag, page) ? Visibility.Visible : Visibility.Collapsed;
             ManagementCenter.ShowSection(page);
             switch (page)
             {

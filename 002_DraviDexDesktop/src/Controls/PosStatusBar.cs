@@ -1,5 +1,6 @@
 /*
- * Fixed status strip; the constructor only loads its markup.
+ * Status strip showing its data context's StatusText (the cashier's), or 就绪 without one; the
+ * constructor only loads its markup.
  */
 using System.Windows.Controls;
 
