@@ -639,12 +639,16 @@ public partial class ManagementCenterView : UserControl, IDisposable, INotifyPro
     return string.Empty;
   }
   /// <summary>
-  /// Saves the auto-open flag and chosen device name; nothing happens without a preferences store.
+  /// Saves the auto-open flag and chosen device name over the saved preferences, keeping the
+  /// display mode and the amount display settings; nothing happens without a preferences store.
   /// </summary>
   void OnSaveDisplaySettings(object? sender,RoutedEventArgs e) {
     if (_displayPreferences == null) return;
     var selected = SelectedDisplayMonitor as DisplayMonitorOption;
-    _displayPreferences.Save(new CustomerDisplayPreferences { AutoOpen = AutoOpenDisplay, MonitorDeviceName = selected == null ? string.Empty : selected.DeviceName });
+    var preferences = _displayPreferences.Load();
+    preferences.AutoOpen = AutoOpenDisplay;
+    preferences.MonitorDeviceName = selected == null ? string.Empty : selected.DeviceName;
+    _displayPreferences.Save(preferences);
     RefreshDisplayState();
   }
   void OnOpenPrinterSettings(object? sender,RoutedEventArgs e) {

@@ -104,7 +104,10 @@ namespace DraviDex.Desktop
                 if (!_fetched.Add(token + "/" + file.Id)) continue;
                 if (!file.IsImage) { StatusText = "已跳过非图片文件：" + file.FileName; continue; }
                 var bytes = await _uploads.DownloadImageAsync(file, cancellationToken);
-                _library.AddBytes(file.FileName, bytes);
+                // An image of a kind the library does not show (such as HEIC) is skipped like a
+                // non-image, and the session goes on.
+                try { _library.AddBytes(file.FileName, bytes); }
+                catch (ArgumentException ex) { StatusText = "已跳过：" + ex.Message; continue; }
                 StatusText = "已收到手机上传：" + file.FileName + "（" + result.Used + "/" + result.MaxUploads + "）";
             }
         }

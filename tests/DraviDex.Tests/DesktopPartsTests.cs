@@ -53,7 +53,7 @@ namespace DraviDex.Tests
         }
 
         [Fact]
-        public async Task PhoneUploadsReachThePromoLibraryAndNonImagesAreSkipped()
+        public async Task PhoneUploadsReachThePromoLibraryAndUnusableFilesAreSkipped()
         {
             using (var till = new Till())
             {
@@ -63,7 +63,7 @@ namespace DraviDex.Tests
                 string url = promos.StatusText.Split(' ')[1];
                 using (var http = new HttpClient())
                 {
-                    foreach (var (name, type) in new[] { ("notes.txt", "text/plain"), ("slide.png", "image/png") })
+                    foreach (var (name, type) in new[] { ("notes.txt", "text/plain"), ("IMG_0420.heic", "image/heic"), ("slide.png", "image/png") })
                     {
                         var form = new MultipartFormDataContent();
                         var part = new ByteArrayContent(new byte[] { 0x89, 0x50 });
