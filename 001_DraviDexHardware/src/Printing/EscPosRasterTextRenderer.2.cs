@@ -173,9 +173,9 @@ namespace DraviDex.Hardware.Printing
 	                        }
 	                    }
 
-	                    // This rebuilds the font actually measured, including any Tahoma fallback,
-	                    // so the drawn text fits the stored height.
-	                    using (var font = new Font(item.FontName, item.FontSize, item.FontStyle, GraphicsUnit.Point))
+	                    // This creates the same font the measuring pass used, including any Tahoma
+	                    // fallback, so the drawn text fits the stored height.
+	                    using (var font = CreateFont(item.Line.Bold, item.Line.RightToLeft))
 	                    {
 	                        TextRenderer.DrawText(
 	                            graphics,
