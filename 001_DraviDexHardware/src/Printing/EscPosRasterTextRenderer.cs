@@ -139,7 +139,7 @@ namespace DraviDex.Hardware.Printing
                         }
                         continue;
                     }
-                    using (Font font = new Font(measured.FontName, measured.FontSize, measured.FontStyle, GraphicsUnit.Point))
+                    using (Font font = CreateFont(measured.Line.Bold, measured.Line.RightToLeft))
                     {
                         TextRenderer.DrawText(graphics, measured.Line.Text, font, new Rectangle(Margin, measured.Top, textWidth, measured.Height), Color.Black, Flags(measured.Line.Centered, measured.Line.RightToLeft) | TextFormatFlags.WordBreak);
                     }
