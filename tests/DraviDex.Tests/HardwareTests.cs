@@ -58,6 +58,7 @@ namespace DraviDex.Tests
             Assert.DoesNotContain("新华路", text);
             Assert.DoesNotContain("张三", text);
             Assert.Contains("\n" + new string('-', 32) + "\n", text);
+            Assert.Equal(32, Gbk.GetByteCount(text.Split('\n').Single(line => line.Contains("×")).TrimStart('\x1B', 'E', '\0')));
             prefs.PaperSize = ReceiptPaperSize.Mm80;
             string text80 = Gbk.GetString(Spooled(() => new EscPosPrintService().Print(prefs, Sale())));
             Assert.Contains("\n" + new string('-', 48) + "\n", text80);

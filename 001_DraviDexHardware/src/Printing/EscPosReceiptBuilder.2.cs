@@ -222,13 +222,14 @@ namespace DraviDex.Hardware.Printing
         }
 
         /// <summary>
-        /// Hangul, CJK, compatibility and fullwidth ranges count as two columns. Everything else
-        /// counts as one.
+        /// Hangul, CJK, compatibility and fullwidth ranges, and the multiplication sign (a
+        /// double-byte GBK glyph), count as two columns. Everything else counts as one.
         /// </summary>
         private static int CharWidth(char character)
         {
             int code = character;
-            if ((code >= 0x1100 && code <= 0x115f)
+            if (code == 0x00d7
+                || (code >= 0x1100 && code <= 0x115f)
                 || (code >= 0x2e80 && code <= 0xa4cf)
                 || (code >= 0xac00 && code <= 0xd7a3)
                 || (code >= 0xf900 && code <= 0xfaff)

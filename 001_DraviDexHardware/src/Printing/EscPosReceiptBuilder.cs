@@ -184,13 +184,13 @@ namespace DraviDex.Hardware.Printing
         private static int DisplayWidth(string value) { int width = 0; string text = value ?? string.Empty; for (int index = 0; index < text.Length; index++) { char character = text[index]; width += CharWidth(character); } return width; }
         /// <summary>
         /// Double-width ranges: Hangul Jamo, CJK radicals through Yi, Hangul syllables, CJK
-        /// compatibility ideographs, CJK compatibility forms, full-width forms, and full-width
-        /// signs such as ￥.
+        /// compatibility ideographs, CJK compatibility forms, full-width forms, full-width
+        /// signs such as ￥, and the multiplication sign ×, a double-byte GBK glyph.
         /// </summary>
         private static int CharWidth(char character)
         {
             int code = character;
-            if ((code >= 0x1100 && code <= 0x115F) || (code >= 0x2E80 && code <= 0xA4CF) || (code >= 0xAC00 && code <= 0xD7A3) ||
+            if (code == 0x00D7 || (code >= 0x1100 && code <= 0x115F) || (code >= 0x2E80 && code <= 0xA4CF) || (code >= 0xAC00 && code <= 0xD7A3) ||
                 (code >= 0xF900 && code <= 0xFAFF) || (code >= 0xFE30 && code <= 0xFE4F) ||
                 (code >= 0xFF00 && code <= 0xFF60) || (code >= 0xFFE0 && code <= 0xFFE6)) return 2;
             return 1;
