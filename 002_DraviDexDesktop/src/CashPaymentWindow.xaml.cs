@@ -72,7 +72,7 @@ public sealed class CashPaymentViewModel : ObservableObject
 
     public void SetReceived(decimal amount)
     {
-        ReceivedText = Math.Max(0, amount).ToString("0.00", CultureInfo.InvariantCulture);
+        ReceivedText = Math.Max(0, amount).ToString("0.00", CultureInfo.CurrentCulture);
     }
 
     public void SetExactAmount()
@@ -83,7 +83,7 @@ public sealed class CashPaymentViewModel : ObservableObject
     public void AddReceived(decimal amount)
     {
         // Adds to the last parsed amount, not to the text. After invalid input that amount is 0,
-        // so +20 then +5 gives "25.00".
+        // so +20 then +5 gives 25.00 in the current culture's format.
         SetReceived(ReceivedAmount + Math.Max(0, amount));
     }
 

@@ -106,7 +106,15 @@ namespace DraviDex.Tests
             Cashier.AddCachedGoods(water);
             PaymentCompletedEventArgs paid = null;
             Cashier.PaymentCompleted += (_, e) => paid = e;
-            byte[] receipt = PrintingTests.Spooled(() => { Cashier.CheckoutCashAsync(10m, 6m).GetAwaiter().GetResult(); return -1; });
+            // The cash dialog's quick-add buttons, where the comma is the decimal mark.
+            var cash = new CashPaymentViewModel(Cashier.NetTotal);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            cash.AddReceived(5m);
+            cash.AddReceived(5m);
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            Assert.Equal(6m, cash.ChangeAmount);
+            byte[] receipt = PrintingTests.Spooled(() => { Cashier.CheckoutCashAsync(cash.ReceivedAmount, cash.ChangeAmount).GetAwaiter().GetResult(); return -1; });
             Assert.Empty(Cashier.Lines);
             Assert.Equal(PaymentAnnouncementKind.Cash, paid.Kind);
             Assert.Contains("找零", System.Text.Encoding.GetEncoding(936).GetString(receipt));
