@@ -447,9 +447,10 @@ namespace DraviDex.Desktop
                 // the request and its single payment entry, so the order references the captured
                 // charge.
                 request.PaymentTransactionId = payment.TransactionId;
-                request.Payments = new System.Collections.Generic.List<SalesOrderPaymentRequest> { new SalesOrderPaymentRequest { Method = "wechat_scan", Amount = NetTotal, TransactionId = payment.TransactionId } };
+                request.Payments = new System.Collections.Generic.List<SalesOrderPaymentRequest> { new SalesOrderPaymentRequest { Method = "wechat_scan", Amount = request.PayableAmount, TransactionId = payment.TransactionId } };
                 try
                 {
+                    if (!string.Equals(_clientOrderId, request.ClientOrderId, StringComparison.Ordinal)) throw new InvalidOperationException("收款期间购物车已变更，订单未创建。");
                     var order = await _createOrder(request).ConfigureAwait(true);
                     var number = OrderNumber(order); var receipt = BuildReceipt(number, "微信"); CommitLocalStock(); RecordSale(request.ClientOrderId, number, "synced", "微信"); _cart.Clear(); _clientOrderId = null; RefreshLines();
                     StatusText = "微信收款成功，订单 " + (string.IsNullOrWhiteSpace(number) ? "已创建" : number); PushCustomerTimeline("微信已付款", "订单 " + (string.IsNullOrWhiteSpace(number) ? "已创建" : number), request.PayableAmount); PrintAfterCheckout(receipt); return true;
@@ -457,10 +458,9 @@ namespace DraviDex.Desktop
                 catch (Exception orderError)
                 {
                     var refunded = false;
-                    // The refund targets the OutTradeNo from WeChat and uses the current NetTotal.
-                    // That equals the amount sent to the pay call as long as the cart and
-                    // adjustments have not changed since.
-                    try { refunded = await _wechatRefund(payment.OutTradeNo, NetTotal).ConfigureAwait(true); }
+                    // The refund targets the OutTradeNo from WeChat and uses the payable amount of
+                    // the request that was charged.
+                    try { refunded = await _wechatRefund(payment.OutTradeNo, request.PayableAmount).ConfigureAwait(true); }
                     catch { refunded = false; }
                     StatusText = refunded ? "微信已扣款但订单创建失败，已发起原路退款。购物车已保留。" : "严重：微信已扣款但订单创建失败，自动退款也失败，请立即处理。 原因：" + orderError.Message;
                     return false;

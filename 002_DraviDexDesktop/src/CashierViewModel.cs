@@ -1316,9 +1316,9 @@ namespace DraviDex.Desktop
         }
 
         /// <summary>
-        /// Charges the customer first and creates the order only after the payment succeeds. If
-        /// order creation then fails, a refund of NetTotal is requested by the payment's OutTradeNo
-        /// and the cart is kept; the status text depends on whether the refund call returned true.
+        /// Charges the customer first and creates the order only after the payment succeeds. If the
+        /// cart changed during the payment, or order creation then fails, a refund of the charged
+        /// amount is requested by the payment's OutTradeNo and the cart is kept; the status text depends on whether the refund call returned true.
         /// This path has no offline queue.
         /// </summary>
         public async Task<bool> CheckoutWeChatAsync(string authCode)
@@ -1351,11 +1351,12 @@ namespace DraviDex.Desktop
                 request.PaymentTransactionId = payment.TransactionId;
                 request.Payments = new List<SalesOrderPaymentRequest>
                 {
-                    new SalesOrderPaymentRequest { Method = "wechat_scan", Amount = NetTotal, TransactionId = payment.TransactionId }
+                    new SalesOrderPaymentRequest { Method = "wechat_scan", Amount = request.PayableAmount, TransactionId = payment.TransactionId }
                 };
 
                 try
                 {
+                    if (!string.Equals(_clientOrderId, request.ClientOrderId, StringComparison.Ordinal)) throw new InvalidOperationException("收款期间购物车已变更，订单未创建。");
                     var response = await _createOrder(request).ConfigureAwait(true);
                     var orderNumber = OrderNumber(response);
                     var wechatReceipt = BuildReceipt(orderNumber, "微信");
@@ -1371,7 +1372,7 @@ namespace DraviDex.Desktop
                 catch (Exception orderError)
                 {
                     var refunded = false;
-                    try { refunded = await _wechatRefund(payment.OutTradeNo, NetTotal).ConfigureAwait(true); }
+                    try { refunded = await _wechatRefund(payment.OutTradeNo, request.PayableAmount).ConfigureAwait(true); }
                     catch { refunded = false; }
                     StatusText = refunded
                         ? "微信已扣款但订单创建失败，已发起原路退款。购物车已保留。"

@@ -168,6 +168,18 @@ namespace DraviDex.Tests
             Assert.Empty(Cashier.Lines);
             Assert.Equal(1, (await _till.Session.LoadShift()).OrderCount);
             Assert.Equal(3.5m, (await _till.Session.LoadShift()).WeChatTotal);
+
+            // A cart changed while the customer pays is refunded what was charged, and no order is made.
+            var water = await SyncedGoods("g2");
+            Cashier.AddCachedGoods(water);
+            var paying = Cashier.CheckoutWeChatAsync("134511112222333303");
+            while (!Cashier.StatusText.StartsWith("等待顾客输入密码")) await Task.Delay(20);
+            Cashier.AddCachedGoods(water);
+            _till.Backend.MarkPaid("134511112222333303");
+            Assert.False(await paying);
+            Assert.StartsWith("微信已扣款但订单创建失败，已发起原路退款", Cashier.StatusText);
+            Assert.Equal(2, Cashier.Lines.Single().Quantity);
+            Assert.Equal(1, (await _till.Session.LoadShift()).OrderCount);
         }
 
         [Fact]
