@@ -1509,8 +1509,10 @@ private void OnWindowPreviewKeyDown(object sender, KeyEventArgs e)
             }
 
             // Alt+F4 等触发关闭时，改为弹交班确认。
+            // The handover opens after this handler returns, because its exit action closes this
+            // window, which WPF refuses while the window is closing.
             e.Cancel = true;
-            OpenShiftHandover();
+            Dispatcher.BeginInvoke((Action)OpenShiftHandover);
         }
 
         private void OnSalesOutbox(object sender, RoutedEventArgs e)
