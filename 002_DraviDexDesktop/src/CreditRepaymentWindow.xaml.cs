@@ -23,6 +23,7 @@ public partial class CreditRepaymentWindow : Window
     private readonly CashierViewModel _viewModel;
     private readonly string _employeeName;
     private readonly Func<string, decimal, string, string, string, string, Task<CreditRepaymentResult>> _repay;
+    private bool _submitting;
 
     public CreditRepaymentWindow(
         CashierViewModel viewModel,
@@ -41,6 +42,10 @@ public partial class CreditRepaymentWindow : Window
 
     private async void OnConfirm(object sender, RoutedEventArgs e)
     {
+        if (_submitting)
+        {
+            return;
+        }
         if (!TryReadAmount(AmountInput.Value, out var amount))
         {
             UiLocalizationService.SetText(StatusText, "请输入有效还款金额。");
@@ -54,6 +59,7 @@ public partial class CreditRepaymentWindow : Window
         // An index of -1, when nothing is selected, falls back to the first code.
         var method = PaymentCodes[Math.Max(0, PaymentMethodBox.SelectedIndex)];
         UiLocalizationService.SetText(StatusText, "正在提交还款...");
+        _submitting = true;
         try
         {
             var result = await _repay(
@@ -76,6 +82,10 @@ public partial class CreditRepaymentWindow : Window
         catch (Exception ex)
         {
             UiLocalizationService.SetText(StatusText, "还款失败：" + ex.Message);
+        }
+        finally
+        {
+            _submitting = false;
         }
     }
 
