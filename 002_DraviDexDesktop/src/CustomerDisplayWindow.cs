@@ -63,13 +63,17 @@ public partial class CustomerDisplayWindow : Window, ICustomerDisplaySessionTarg
             && !string.IsNullOrWhiteSpace(preferences.MonitorDeviceName)
             && screen.DeviceName == preferences.MonitorDeviceName)
             ?? Forms.Screen.AllScreens.FirstOrDefault(screen => !screen.Primary);
+        // Screen areas are in device pixels; the window is placed in device-independent units.
+        var fromDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
         // With no second screen the window stays an ordinary window centred in the primary working
         // area; Math.Max stops it starting left of or above that area when it is larger.
         if (target is null)
         {
             var primary = Forms.Screen.PrimaryScreen;
-            Left = primary.WorkingArea.Left + Math.Max(0, (primary.WorkingArea.Width - Width) / 2);
-            Top = primary.WorkingArea.Top + Math.Max(0, (primary.WorkingArea.Height - Height) / 2);
+            var primaryTopLeft = fromDevice.Transform(new Point(primary.WorkingArea.Left, primary.WorkingArea.Top));
+            var primarySize = fromDevice.Transform(new Vector(primary.WorkingArea.Width, primary.WorkingArea.Height));
+            Left = primaryTopLeft.X + Math.Max(0, (primarySize.X - Width) / 2);
+            Top = primaryTopLeft.Y + Math.Max(0, (primarySize.Y - Height) / 2);
             return;
         }
 
@@ -78,10 +82,12 @@ public partial class CustomerDisplayWindow : Window, ICustomerDisplaySessionTarg
         WindowState = WindowState.Normal;
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;
-        Left = target.WorkingArea.Left;
-        Top = target.WorkingArea.Top;
-        Width = target.WorkingArea.Width;
-        Height = target.WorkingArea.Height;
+        var topLeft = fromDevice.Transform(new Point(target.WorkingArea.Left, target.WorkingArea.Top));
+        var size = fromDevice.Transform(new Vector(target.WorkingArea.Width, target.WorkingArea.Height));
+        Left = topLeft.X;
+        Top = topLeft.Y;
+        Width = size.X;
+        Height = size.Y;
         WindowState = WindowState.Maximized;
         // Stores the screen actually used, so a fallback choice becomes the saved monitor from
         // then on.

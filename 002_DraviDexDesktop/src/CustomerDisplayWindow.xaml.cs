@@ -33,10 +33,13 @@ namespace DraviDex.Desktop
                 WindowState = WindowState.Normal;
                 WindowStyle = WindowStyle.None;
                 ResizeMode = ResizeMode.NoResize;
-                Left = target.WorkingArea.Left;
-                Top = target.WorkingArea.Top;
-                Width = target.WorkingArea.Width;
-                Height = target.WorkingArea.Height;
+                var fromDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+                var topLeft = fromDevice.Transform(new Point(target.WorkingArea.Left, target.WorkingArea.Top));
+                var size = fromDevice.Transform(new Vector(target.WorkingArea.Width, target.WorkingArea.Height));
+                Left = topLeft.X;
+                Top = topLeft.Y;
+                Width = size.X;
+                Height = size.Y;
                 WindowState = WindowState.Maximized;
                 // Records the monitor actually used, keeping AutoOpen as loaded, so later opens
                 // target the same screen.
