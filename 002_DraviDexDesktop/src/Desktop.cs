@@ -522,10 +522,10 @@ namespace DraviDex.Desktop
             {
                 // Written as UTF-8 without a byte-order mark, which Load reads back as UTF-8.
                 System.IO.File.WriteAllText(temporaryPath, Newtonsoft.Json.JsonConvert.SerializeObject(ProfileDto.From(profile)), new System.Text.UTF8Encoding(false));
-                if (System.IO.File.Exists(path)) { System.IO.File.Delete(path); }
-                // File.Move needs the destination to be absent, which is why the existing file is
-                // deleted first.
-                System.IO.File.Move(temporaryPath, path);
+                // File.Move needs the destination to be absent, so an existing file is replaced in
+                // one step instead.
+                if (System.IO.File.Exists(path)) { System.IO.File.Replace(temporaryPath, path, null); }
+                else { System.IO.File.Move(temporaryPath, path); }
             }
             finally { try { if (System.IO.File.Exists(temporaryPath)) { System.IO.File.Delete(temporaryPath); } } catch { } }
         }

@@ -110,13 +110,15 @@ namespace DraviDex.Desktop
             }
 
             // File.Move on .NET Framework will not overwrite an existing file, so the current one
-            // is deleted first.
+            // is replaced in one step instead.
             if (File.Exists(_path))
             {
-                File.Delete(_path);
+                File.Replace(temporaryPath, _path, null);
             }
-
-            File.Move(temporaryPath, _path);
+            else
+            {
+                File.Move(temporaryPath, _path);
+            }
         }
     }
 }
