@@ -209,12 +209,13 @@ namespace DraviDex.Desktop
             {
                 // ConfigureAwait(true) resumes on the caller's context, so the repository write,
                 // Refresh and the bound property updates that follow run there.
-                var result = await _returnOrder(SelectedRecord.ClientOrderId, reason).ConfigureAwait(true);
+                var clientOrderId = SelectedRecord.ClientOrderId;
+                var result = await _returnOrder(clientOrderId, reason).ConfigureAwait(true);
                 if (!result.Success) { StatusText = result.Message; return; }
                 // The local record takes whatever status the service reports, so when it is
                 // "returned" the next statistics pass drops the order from totals and counts it in
                 // ReturnedCount.
-                _repository.MarkStatus(_merchantId, SelectedRecord.ClientOrderId, result.Status, DateTime.UtcNow);
+                _repository.MarkStatus(_merchantId, clientOrderId, result.Status, DateTime.UtcNow);
                 Refresh();
                 // Set after Refresh so the service's message is the text left showing.
                 StatusText = result.Message;

@@ -54,6 +54,13 @@ namespace DraviDex.Tests
             await history.ReturnSelectedAsync("顾客退货");
             Assert.Equal("returned", S.SalesRepository.ListRecent(Backend.Merchant, 5).Single().Status);
             Assert.Equal("returned", (await S.ServerSalesHistory.ListAsync(DateTime.Today, DateTime.Today)).Single().Status);
+
+            // The sale picked when the return starts is the one marked, whatever is picked while it runs.
+            history.SelectedRecord = await SellAsync("g1", 1);
+            var returning = history.ReturnSelectedAsync("顾客退货");
+            history.SelectedRecord = today.Single();
+            await returning;
+            Assert.All(S.SalesRepository.ListRecent(Backend.Merchant, 5), record => Assert.Equal("returned", record.Status));
         }
 
         [Fact]
