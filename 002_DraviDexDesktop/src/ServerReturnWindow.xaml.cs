@@ -20,6 +20,7 @@ namespace DraviDex.Desktop
         private readonly Func<string, IReadOnlyDictionary<string, decimal>, string, Task<SalesReturnResult>> _returnOrder;
         private readonly ObservableCollection<ServerReturnItemOption> _items =
             new ObservableCollection<ServerReturnItemOption>();
+        private bool _submitting;
 
         public ServerReturnWindow(
             string orderId,
@@ -66,6 +67,10 @@ namespace DraviDex.Desktop
         /// </summary>
         private async Task ExecuteReturnAsync(IReadOnlyDictionary<string, decimal> itemQuantities)
         {
+            if (_submitting)
+            {
+                return;
+            }
             byte[] signaturePng = null;
             if (RequireSignatureCheckBox.IsChecked == true)
             {
@@ -95,6 +100,7 @@ namespace DraviDex.Desktop
             // reason.
             string reason = string.IsNullOrWhiteSpace(ReasonBox.Text) ? "顾客退货" : ReasonBox.Text.Trim();
             ShowStatus("正在提交退货退款...");
+            _submitting = true;
             try
             {
                 // ConfigureAwait(true) keeps the rest on the UI thread, which the status text and
@@ -130,10 +136,18 @@ namespace DraviDex.Desktop
             {
                 ShowStatus("退货退款失败：" + ex.Message);
             }
+            finally
+            {
+                _submitting = false;
+            }
         }
 
         private void OnCancel(object sender, RoutedEventArgs e)
         {
+            if (_submitting)
+            {
+                return;
+            }
             DialogResult = false;
         }
 
