@@ -93,7 +93,7 @@ public sealed class CashPaymentViewModel : ObservableObject
         // Current culture is tried first, then invariant. A parse failure or a negative value both
         // zero the amount. Example: with 10 due, "12.5" gives received 12.5 and change 2.50, while
         // "8" gives change 0 and the shortfall message.
-        if (!decimal.TryParse(ReceivedText, System.Globalization.NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)
+        if (!decimal.TryParse(ReceivedText, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out parsed)
             && !decimal.TryParse(ReceivedText, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out parsed)
             || parsed < 0)
         {

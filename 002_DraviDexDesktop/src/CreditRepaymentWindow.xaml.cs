@@ -92,8 +92,8 @@ public partial class CreditRepaymentWindow : Window
     private void OnCancel(object sender, RoutedEventArgs e) => DialogResult = false;
 
     /// <summary>
-    /// The current culture is tried first and invariant culture only when that parse fails;
-    /// NumberStyles.Number accepts a leading sign, so negative input parses and is then rejected by
+    /// The current culture, without group separators, is tried first and invariant culture only
+    /// when that parse fails; NumberStyles.Number accepts a leading sign, so negative input parses and is then rejected by
     /// the range check.
     /// </summary>
     private static bool TryReadAmount(string? value, out decimal amount)
@@ -101,7 +101,7 @@ public partial class CreditRepaymentWindow : Window
         var text = (value ?? string.Empty).Trim();
         return decimal.TryParse(
                 text,
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.CurrentCulture,
                 out amount) ||
             decimal.TryParse(

@@ -17,9 +17,9 @@ namespace DraviDex.Desktop
             {
                 // Unticked lines are ignored even if a quantity was typed.
                 if (item == null || !item.IsSelected) continue;
-                // The text is parsed with the machine culture first and falls back to the
-                // invariant culture only when that fails.
-                if (!decimal.TryParse((item.ReturnQuantityText ?? string.Empty).Trim(), NumberStyles.Number,
+                // The text is parsed with the machine culture, without group separators, first and
+                // falls back to the invariant culture only when that fails.
+                if (!decimal.TryParse((item.ReturnQuantityText ?? string.Empty).Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands,
                         CultureInfo.CurrentCulture, out var quantity) &&
                     !decimal.TryParse((item.ReturnQuantityText ?? string.Empty).Trim(), NumberStyles.Number,
                         CultureInfo.InvariantCulture, out quantity))

@@ -486,13 +486,14 @@ namespace DraviDex.Desktop
 
         /// <summary>
         /// Tries the current culture first, then the invariant culture, so "12.50" still parses
-        /// where the culture uses a comma for decimals. NumberStyles.Number allows a sign and
-        /// thousands separators but no currency symbol.
+        /// where the culture uses a comma for decimals. The current-culture attempt allows a sign
+        /// but no thousands separators; the invariant attempt also allows thousands separators.
+        /// Neither allows a currency symbol.
         /// </summary>
         private static bool TryParseCash(string text, out decimal value)
         {
             var trimmed = (text ?? string.Empty).Trim();
-            return decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.CurrentCulture, out value) ||
+            return decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
                 decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         }
     }

@@ -207,7 +207,7 @@ namespace DraviDex.Desktop
             // Null becomes empty, which fails both parses. No range check is made here, so a zero
             // or negative weight goes to _add.
             var raw = (WeightInput.Value ?? string.Empty).Trim();
-            if (!decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var value) &&
+            if (!decimal.TryParse(raw, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var value) &&
                 !decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
             {
                 UiLocalizationService.SetText(StatusText, "请输入有效重量。");
@@ -236,14 +236,14 @@ namespace DraviDex.Desktop
         }
 
         /// <summary>
-        /// Tries the current culture, then the invariant one; NumberStyles.Number allows
-        /// surrounding spaces, a leading sign and group separators, so " -1,000.5 " parses under
-        /// the invariant culture.
+        /// Tries the current culture without group separators, then the invariant one;
+        /// NumberStyles.Number allows surrounding spaces, a leading sign and group separators, so
+        /// " -1,000.5 " parses under the invariant culture.
         /// </summary>
         private static bool TryParse(string raw, out decimal value)
         {
             var text = (raw ?? string.Empty).Trim();
-            return decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value) ||
+            return decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value) ||
                    decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
 

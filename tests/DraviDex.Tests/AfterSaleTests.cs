@@ -122,6 +122,12 @@ namespace DraviDex.Tests
             shift.Refresh();
             await shift.LoadServerAsync();
             Assert.Equal(8.00m, shift.ExpectedCash);
+            // A dot-decimal count stays a decimal where the comma is the decimal mark.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            shift.CountedCashText = "7.50";
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            Assert.Equal(-0.5m, shift.CashVariance);
             shift.CountedCashText = "7";
             Assert.False(await shift.CloseAndLogoutAsync());
             shift.VarianceReason = "找零失误";
