@@ -209,7 +209,7 @@ namespace DraviDex.Desktop
             else
             {
                 target.FlowDirection = FlowDirection.LeftToRight;
-                object alignment = target.GetValue(OriginalTextAlignmentProperty);
+                object alignment = target.ReadLocalValue(OriginalTextAlignmentProperty);
                 if (alignment is TextAlignment)
                 {
                     target.TextAlignment = (TextAlignment)alignment;
@@ -297,7 +297,7 @@ namespace DraviDex.Desktop
                 else
                 {
                     block.FlowDirection = FlowDirection.LeftToRight;
-                    object alignment = block.GetValue(OriginalTextAlignmentProperty);
+                    object alignment = block.ReadLocalValue(OriginalTextAlignmentProperty);
                     if (alignment is TextAlignment)
                     {
                         block.TextAlignment = (TextAlignment)alignment;
@@ -412,6 +412,20 @@ namespace DraviDex.Desktop
             return Current == UiLanguage.Uyghur ? Translate(original) : original;
         }
 
+        private string TranslateAsUyghur(string chinese)
+        {
+            UiLanguage saved = Current;
+            Current = UiLanguage.Uyghur;
+            try
+            {
+                return Translate(chinese);
+            }
+            finally
+            {
+                Current = saved;
+            }
+        }
+
         /// <summary>
         /// Returns the Chinese original for an element and keeps the stored copy current. With no
         /// stored value, the current value is recovered and stored. A stored value that is itself a
@@ -444,6 +458,7 @@ namespace DraviDex.Desktop
             string translatedStored = Translate(stored);
             if (!string.IsNullOrEmpty(currentValue)
                 && !string.Equals(currentValue, translatedStored, StringComparison.Ordinal)
+                && !string.Equals(currentValue, TranslateAsUyghur(stored), StringComparison.Ordinal)
                 && !string.Equals(recoveredCurrent, stored, StringComparison.Ordinal))
             {
                 stored = recoveredCurrent;
@@ -500,8 +515,15 @@ namespace DraviDex.Desktop
             }
 
             // The element's font before any switch is captured once and reused on later passes; in
-            // Chinese mode the font is left as it is when none was captured.
+            // Chinese mode the font is left as it is when none was captured. A font that is only
+            // inherited in Uyghur mode is the window's Uyghur font: it is neither captured nor
+            // set, so the element follows its window back to Chinese.
             FontFamily original = element.GetValue(OriginalFontFamilyProperty) as FontFamily;
+            if (original == null && Current == UiLanguage.Uyghur
+                && DependencyPropertyHelper.GetValueSource(element, TextBlock.FontFamilyProperty).BaseValueSource == BaseValueSource.Inherited)
+            {
+                return;
+            }
             if (original == null)
             {
                 original = element.FontFamily;
@@ -528,7 +550,14 @@ namespace DraviDex.Desktop
                 return;
             }
 
+            // In Uyghur mode a window's font, just set to the Uyghur font, and a font that is only
+            // inherited from it are neither captured nor set, as for a TextBlock.
             FontFamily original = element.GetValue(OriginalFontFamilyProperty) as FontFamily;
+            if (original == null && Current == UiLanguage.Uyghur
+                && (element is Window || DependencyPropertyHelper.GetValueSource(element, Control.FontFamilyProperty).BaseValueSource == BaseValueSource.Inherited))
+            {
+                return;
+            }
             if (original == null)
             {
                 original = element.FontFamily;
