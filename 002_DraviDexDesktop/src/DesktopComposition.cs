@@ -230,7 +230,7 @@ namespace DraviDex.Desktop
         }
 
         private static decimal Number(JToken token) =>
-            decimal.TryParse(token?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value) ? value : 0m;
+            decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value) ? value : 0m;
 
         public void Dispose()
         {

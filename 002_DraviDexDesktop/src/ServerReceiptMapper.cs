@@ -91,7 +91,7 @@ namespace DraviDex.Desktop
             {
                 JToken token = item[name];
                 if (token != null && token.Type != JTokenType.Null &&
-                    decimal.TryParse(token.ToString(), NumberStyles.Number,
+                    decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number,
                         CultureInfo.InvariantCulture, out decimal value))
                 {
                     return value;

@@ -63,7 +63,7 @@ namespace DraviDex.Desktop
         {
             var token = item[name];
             return token != null && token.Type != JTokenType.Null &&
-                   decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+                   decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
                 ? value
                 : 0m;
         }

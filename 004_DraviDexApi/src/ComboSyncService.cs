@@ -103,7 +103,7 @@ namespace DraviDex.Api
         {
             var value = item[name];
             if (value == null || value.Type == JTokenType.Null) return fallback;
-            return decimal.TryParse(value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
+            return decimal.TryParse((value as JValue)?.ToString(CultureInfo.InvariantCulture) ?? value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
         }
 
         /// <summary>

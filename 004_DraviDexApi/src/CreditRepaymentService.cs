@@ -79,7 +79,7 @@ namespace DraviDex.Api
             foreach (var name in new[] { firstName, secondName })
             {
                 var value = item[name];
-                if (value != null && value.Type != JTokenType.Null && decimal.TryParse(value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)) return parsed;
+                if (value != null && value.Type != JTokenType.Null && decimal.TryParse((value as JValue)?.ToString(CultureInfo.InvariantCulture) ?? value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)) return parsed;
             }
             return fallback;
         }

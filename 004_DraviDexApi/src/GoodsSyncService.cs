@@ -119,7 +119,7 @@ namespace DraviDex.Api
         {
             var value = item[name];
             if (value == null || value.Type == Newtonsoft.Json.Linq.JTokenType.Null) return fallback;
-            return decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
+            return decimal.TryParse((value as Newtonsoft.Json.Linq.JValue)?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? value.ToString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : fallback;
         }
 
         /// <summary>

@@ -189,7 +189,7 @@ namespace DraviDex.Api
         private static decimal Number(JObject item, string name)
         {
             var token = item[name];
-            return token != null && decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : 0m;
+            return token != null && decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : 0m;
         }
 
         private static string DateText(JObject item, string name)

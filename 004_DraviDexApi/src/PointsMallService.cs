@@ -132,7 +132,7 @@ namespace DraviDex.Api
         {
             var token = item == null ? null : item[name];
             return token == null || token.Type == JTokenType.Null ||
-                !decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+                !decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
                 ? 0m : value;
         }
     }

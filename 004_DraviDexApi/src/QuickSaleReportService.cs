@@ -77,7 +77,7 @@ namespace DraviDex.Api
         /// NumberStyles.Number accepts a sign, thousands separators and a decimal point, so
         /// "1,234.50" parses as 1234.50; missing or unparsable values become 0.
         /// </summary>
-        private static decimal Number(JObject item, string name) { var v = item[name]; return v != null && decimal.TryParse(v.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var n) ? n : 0M; }
+        private static decimal Number(JObject item, string name) { var v = item[name]; return v != null && decimal.TryParse((v as JValue)?.ToString(CultureInfo.InvariantCulture) ?? v.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var n) ? n : 0M; }
     }
 
     /// <summary>

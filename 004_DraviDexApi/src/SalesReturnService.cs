@@ -247,7 +247,7 @@ namespace DraviDex.Api
             var token = body[name];
             return token != null && token.Type != JTokenType.Null
                    && decimal.TryParse(
-                       token.ToString(),
+                       (token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(),
                        NumberStyles.Number,
                        CultureInfo.InvariantCulture,
                        out var value)

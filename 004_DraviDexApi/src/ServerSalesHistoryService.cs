@@ -125,7 +125,7 @@ namespace DraviDex.Api
             foreach (string name in names)
             {
                 JToken token = item[name];
-                if (token != null && token.Type != JTokenType.Null && decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+                if (token != null && token.Type != JTokenType.Null && decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
                     return value;
             }
             return 0;

@@ -136,7 +136,7 @@ namespace DraviDex.Api
         private static decimal Decimal(JObject item, string name)
         {
             JToken token = item[name];
-            return token == null || token.Type == JTokenType.Null || !decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value) ? 0 : value;
+            return token == null || token.Type == JTokenType.Null || !decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value) ? 0 : value;
         }
 
         private static int Integer(JObject item, string name)

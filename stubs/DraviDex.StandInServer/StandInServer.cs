@@ -699,7 +699,7 @@ namespace DraviDex.StandInServer
         private static string Utc(DateTime value) => value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
         private static decimal Dec(JToken token) =>
-            token == null || token.Type == JTokenType.Null ? 0m : decimal.Parse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
+            token == null || token.Type == JTokenType.Null ? 0m : decimal.Parse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
 
         private static int Int(string text, int fallback) => int.TryParse(text, out int value) ? value : fallback;
 
