@@ -218,7 +218,9 @@ namespace DraviDex.Api
             JToken token = body[name];
             decimal amount;
             return token == null || token.Type == JTokenType.Null
-                || !decimal.TryParse(token.ToString(), NumberStyles.Number,
+                || !decimal.TryParse(token is JValue value
+                        ? Convert.ToString(value.Value, CultureInfo.InvariantCulture)
+                        : token.ToString(), NumberStyles.Number,
                     CultureInfo.InvariantCulture, out amount)
                 ? 0m : amount;
         }
