@@ -98,7 +98,7 @@ namespace DraviDex.Api
             JToken token = item[name];
             if (token == null || token.Type == JTokenType.Null) return fallback;
             decimal value;
-            return decimal.TryParse(token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value) ? value : fallback;
+            return decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture) ?? token.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value) ? value : fallback;
         }
 
         private static int Integer(JObject item, string name, int fallback = 0)

@@ -31,8 +31,12 @@ namespace DraviDex.Tests
             Assert.Single(Cashier.Combos);
             Cashier.ScanText = "6901234567892";
             await Cashier.SubmitScanAsync();
+            // A scale label read where the comma is the decimal mark.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             Cashier.ScanText = "4900120012508";
             await Cashier.SubmitScanAsync();
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             Assert.Equal(new[] { "矿泉水", "大米" }, Cashier.Lines.Select(l => l.Name));
             Assert.Equal(1.25m, Cashier.Lines[1].Quantity);
             Assert.Equal(7.50m, Cashier.Lines[1].Subtotal);
