@@ -132,6 +132,7 @@ namespace DraviDex.Api
                     LastError = string.Empty;
                     return true;
                 }
+                if (string.IsNullOrEmpty(LastError)) LastError = ex.Message;
                 return false;
             }
         }
