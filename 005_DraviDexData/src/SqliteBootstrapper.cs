@@ -446,10 +446,13 @@ VALUES('schema_version', '" + CurrentSchemaVersion + @"');";
                 directory,
                 fileName + ".pre-v*.bak",
                 SearchOption.TopDirectoryOnly);
-            // The names differ only after the shared prefix. Ordinal order therefore compares the
-            // version digits as text, then the timestamp, and the names that sort first are
-            // removed.
-            Array.Sort(backups, StringComparer.OrdinalIgnoreCase);
+            // The names differ only after the shared prefix. They are ordered by version number,
+            // then by timestamp, and the names that sort first are removed.
+            int prefixLength = (fileName + ".pre-v").Length;
+            Array.Sort(backups, (a, b) => String.Compare(
+                BackupSortKey(a, prefixLength),
+                BackupSortKey(b, prefixLength),
+                StringComparison.OrdinalIgnoreCase));
             // Example: seven backups give removeCount 2, and the first two sorted names are
             // deleted. With five or fewer backups the count is zero or negative, and the loop does
             // not run.
@@ -458,6 +461,19 @@ VALUES('schema_version', '" + CurrentSchemaVersion + @"');";
             {
                 File.Delete(backups[i]);
             }
+        }
+
+        private static string BackupSortKey(string path, int prefixLength)
+        {
+            string name = Path.GetFileName(path);
+            string rest = name.Length > prefixLength ? name.Substring(prefixLength) : name;
+            int dash = rest.IndexOf('-');
+            int version;
+            if (dash > 0 && Int32.TryParse(rest.Substring(0, dash), out version))
+            {
+                return version.ToString("D10") + rest.Substring(dash);
+            }
+            return rest;
         }
     }
 }
