@@ -35,15 +35,12 @@ namespace DraviDex.Hardware.Printing
             public string RtlValue { get; set; }
         }
         /// <summary>
-        /// Output of the measuring pass: the line's vertical slot and the font it was measured
-        /// with, so the drawing pass reproduces the same layout.
+        /// Output of the measuring pass: the line's vertical slot, so the drawing pass, with the
+        /// same fonts from CreateFont, reproduces the same layout.
         /// </summary>
         private sealed class MeasuredLine
         {
             public RasterLine Line { get; set; }
-            public string FontName { get; set; }
-            public float FontSize { get; set; }
-            public FontStyle FontStyle { get; set; }
             public int Height { get; set; }
             public int Top { get; set; }
             public int PrefixWidth { get; set; }
@@ -103,7 +100,7 @@ namespace DraviDex.Hardware.Printing
                         // measured wrapped sizes, so a value that wraps to two lines gets two
                         // lines of height.
                         int height = Math.Max(Math.Max(labelFont.Height, rtlFont.Height) + 4, Math.Max(prefixSize.Height, valueSize.Height));
-                        measuredLines.Add(new MeasuredLine { Line = line, FontName = rtlFont.Name, FontSize = rtlFont.Size, FontStyle = rtlFont.Style, Height = height, Top = y, PrefixWidth = prefixWidth });
+                        measuredLines.Add(new MeasuredLine { Line = line, Height = height, Top = y, PrefixWidth = prefixWidth });
                         y += height + 4;
                     }
                     continue;
@@ -112,7 +109,7 @@ namespace DraviDex.Hardware.Printing
                 {
                     Size measuredSize = TextRenderer.MeasureText(line.Text, font, new Size(textWidth, int.MaxValue), Flags(line.Centered, line.RightToLeft) | TextFormatFlags.WordBreak);
                     int height = Math.Max(font.Height + 4, measuredSize.Height);
-                    measuredLines.Add(new MeasuredLine { Line = line, FontName = font.Name, FontSize = font.Size, FontStyle = font.Style, Height = height, Top = y });
+                    measuredLines.Add(new MeasuredLine { Line = line, Height = height, Top = y });
                     y += height + 4;
                 }
             }
