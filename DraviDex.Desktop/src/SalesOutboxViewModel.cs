@@ -183,8 +183,8 @@ namespace DraviDex.Desktop
             }
             catch (Exception exception)
             {
-                StatusText = "补传失败：" + exception.Message;
                 Refresh();
+                StatusText = "补传失败：" + exception.Message;
             }
             finally
             {

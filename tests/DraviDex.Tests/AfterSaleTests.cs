@@ -169,6 +169,10 @@ namespace DraviDex.Tests
             Assert.Empty(S.OutboxStore.GetConflicts(Backend.Merchant, 10));
             Assert.Single(S.OutboxStore.GetVoided(Backend.Merchant, 10));
             Assert.Contains(outbox.GetAuditHistory(), e => e.Status == "voided");
+            // A drain that fails keeps its message after the queues are re-read.
+            var failing = new SalesOutboxViewModel(Backend.Merchant, S.OutboxStore, () => Task.FromException<int>(new InvalidOperationException("网络不可用")));
+            await failing.RetryAsync();
+            Assert.Equal("补传失败：网络不可用", failing.StatusText);
         }
     }
 }
